@@ -222,16 +222,16 @@ namespace CameraCapture
                     if (Program.ShowDialogOnSta(dialog) == DialogResult.OK)
                     {
                         source.alternateSavePath = dialog.FileName;
-                        source.AlternateSaving = true;
+                        source.AlternateSaving(true);
                     }
                 }
                 Aligning = true;
-                source.Running = true;
+                source.Running(true);
             }
             else
             {
-                source.Running = false;
-                source.AlternateSaving = false;
+                source.Running(false);
+                source.AlternateSaving(false);
                 Aligning = false;
             }
             alignButton.Click += this.OnAlignClick;

@@ -76,9 +76,9 @@ namespace CameraCapture
             label.Size = new Size(70, 23);
             label.Location = new Point(left, top);
             label.Text = "Exposure (s)";
-            // Settings are editable only when the source kind is none or streaming. The preview
-            // button below uses finished or streaming instead.
-            label.Enabled = source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming;
+            // Settings are editable only when the source kind is Ascom or Indi. The preview
+            // button below uses CaptureMode or Indi instead.
+            label.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(label);
             
             ComboBox exposureCombo = new ComboBox();
@@ -94,34 +94,34 @@ namespace CameraCapture
             // push an exposure to the source.
             exposureCombo.SelectedItem = 1d;
             exposureCombo.SelectedIndexChanged += OnExposureChanged;
-            exposureCombo.Enabled = source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming;
+            exposureCombo.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(exposureCombo);
             
             top += 26;
             exposureGauge.Size = new Size(150, 23);
             exposureGauge.Location = new Point(left, top);
             exposureGauge.Text = "";
-            exposureGauge.Enabled = source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming;
+            exposureGauge.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(exposureGauge);
             
             label = new Label();
             label.Size = new Size(70, 23);
             label.Location = new Point(left, top);
             label.Text = "Gain";
-            label.Enabled = source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming;
+            label.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(label);
 
             top += 23;
             TrackBar gainBar = new TrackBar();
             gainBar.Size = new Size(150, 23);
             gainBar.Location = new Point(left, top);
-            gainBar.Maximum = source.GainMax;
-            gainBar.Minimum = source.GainMin;
-            gainBar.Value = source.Gain;
+            gainBar.Maximum = source.GainMax();
+            gainBar.Minimum = source.GainMin();
+            gainBar.Value = source.Gain();
             gainBar.SmallChange = 1;
             toolTip.SetToolTip(gainBar, "Sets the gain level on this camera");
             gainBar.ValueChanged += OnGainChanged;
-            gainBar.Enabled = source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming;
+            gainBar.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(gainBar);
             
             top += 46;
@@ -129,7 +129,7 @@ namespace CameraCapture
             exposureStateLabel.Location = new Point(left, top);
             exposureStateLabel.Name = "temperature";
             exposureStateLabel.Text = "Temperature: ";
-            exposureStateLabel.Enabled = source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming;
+            exposureStateLabel.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(exposureStateLabel);
 
             TextBox textBox = new TextBox();
@@ -138,9 +138,9 @@ namespace CameraCapture
             textBox.Size = new Size(30, 23);
             textBox.Location = new Point(left + 115, top);
             toolTip.SetToolTip(textBox, "Sets the temperature on this camera");
-            textBox.Text = source.Temperature.ToString();
+            textBox.Text = source.Temperature().ToString();
             textBox.TextChanged += OnTemperatureTextChanged;
-            textBox.Enabled = source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming;
+            textBox.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(textBox);
 
             top += 23;
@@ -194,37 +194,37 @@ namespace CameraCapture
             label.Size = new Size(95, 23);
             label.Location = new Point(left, top);
             label.Text = "Capture duration: ";
-            label.Enabled = source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming;
+            label.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(label);
 
             exposureField.BorderStyle = BorderStyle.FixedSingle;
-            exposureField.Text = source.FrameCounter.ToString();
-            exposureField.Name = source.DisplayName;
+            exposureField.Text = source.FrameCounter().ToString();
+            exposureField.Name = source.DisplayName();
             exposureField.Size = new Size(50, 23);
             exposureField.Location = new Point(left + 100, top);
-            exposureField.Enabled = source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming;
+            exposureField.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(exposureField);
 
             top += 26;
             startexposureButton.Text = "Begin Capture";
-            startexposureButton.Name = source.DisplayName;
+            startexposureButton.Name = source.DisplayName();
             startexposureButton.FlatStyle = FlatStyle.Flat;
             startexposureButton.Click += OnCaptureClick;
             source.AddFrameReadyHandler(new EventHandler<EventArgs>(OnDeviceChanged));
             startexposureButton.Size = new Size(150, 23);
             startexposureButton.Location = new Point(left, top);
-            startexposureButton.Enabled = source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming;
+            startexposureButton.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(startexposureButton);
             
             top += 26;
             showExposureButton.Text = "Preview";
-            showExposureButton.Name = source.DisplayName;
+            showExposureButton.Name = source.DisplayName();
             showExposureButton.FlatStyle = FlatStyle.Flat;
             showExposureButton.Click += OnPreviewClick;
             showExposureButton.Size = new Size(150, 36);
             showExposureButton.Location = new Point(left, top);
             // Preview is available for a streaming source or one whose capture has finished.
-            showExposureButton.Enabled = source.sourceKind == CameraStates.finished || source.sourceKind == CameraStates.streaming;
+            showExposureButton.Enabled = source.sourceKind == CameraStates.CaptureMode || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(showExposureButton);
             
             group.Size = new Size(330, 160);
@@ -251,7 +251,7 @@ namespace CameraCapture
             roiBox.Size = new Size(50, 23);
             roiBox.Location = new Point(left + 55, top);
             toolTip.SetToolTip(roiBox, "Sets the X offset of this camera");
-            roiBox.Text = source.StartX.ToString();
+            roiBox.Text = source.StartX().ToString();
             roiBox.TextChanged += OnRoiTextChanged;
             top += 26;
             group.Controls.Add(roiBox);
@@ -269,7 +269,7 @@ namespace CameraCapture
             roiBox.Size = new Size(50, 23);
             roiBox.Location = new Point(left + 55, top);
             toolTip.SetToolTip(roiBox, "Sets the Y offset of this camera");
-            roiBox.Text = source.StartY.ToString();
+            roiBox.Text = source.StartY().ToString();
             roiBox.TextChanged += OnRoiTextChanged;
             top += 26;
             group.Controls.Add(roiBox);
@@ -287,7 +287,7 @@ namespace CameraCapture
             roiBox.Size = new Size(50, 23);
             roiBox.Location = new Point(left + 55, top);
             toolTip.SetToolTip(roiBox, "Sets the width of this camera");
-            roiBox.Text = source.Width.ToString();
+            roiBox.Text = source.Width().ToString();
             roiBox.TextChanged += OnRoiTextChanged;
             top += 26;
             group.Controls.Add(roiBox);
@@ -305,7 +305,7 @@ namespace CameraCapture
             roiBox.Size = new Size(50, 23);
             roiBox.Location = new Point(left + 55, top);
             toolTip.SetToolTip(roiBox, "Sets the height of this camera");
-            roiBox.Text = source.Height.ToString();
+            roiBox.Text = source.Height().ToString();
             roiBox.TextChanged += OnRoiTextChanged;
             group.Controls.Add(roiBox);
             
@@ -346,7 +346,7 @@ namespace CameraCapture
             infoLabel.Name = "pixelsizex";
             // Pixel size is shown rounded to three decimals. RefreshControls rebuilds this same
             // text by the label's name.
-            infoLabel.Text = "X pixel size: " + Math.Round(source.PixelSizeX, 3) + "microns";
+            infoLabel.Text = "X pixel size: " + Math.Round(source.PixelSizeX(), 3) + "microns";
             top += 21;
             group.Controls.Add(infoLabel);
             
@@ -355,7 +355,7 @@ namespace CameraCapture
             infoLabel.Size = new Size(150, 18);
             infoLabel.Location = new Point(left, top);
             infoLabel.Name = "pixelsizey";
-            infoLabel.Text = "Y pixel size: " + Math.Round(source.PixelSizeY, 3) + "microns";
+            infoLabel.Text = "Y pixel size: " + Math.Round(source.PixelSizeY(), 3) + "microns";
             top += 21;
             group.Controls.Add(infoLabel);
             
@@ -363,7 +363,7 @@ namespace CameraCapture
             
             infoLabel.Size = new Size(150, 17);
             infoLabel.Location = new Point(left, top);
-            infoLabel.Text = "Sensor: " + source.SensorName;
+            infoLabel.Text = "Sensor: " + source.SensorName();
             top += 21;
             group.Controls.Add(infoLabel);
             
@@ -490,8 +490,6 @@ namespace CameraCapture
             // in 3 s, and each handler re-arms its own timer.
             checkStatus.Change(100, 0);
             refreshTimer.Change(3000, 0);
-            // Runs last, after every control and both timers exist.
-            source.Initialize(this, source.sessionKey);
         }
 
         /// <summary>
@@ -532,8 +530,8 @@ namespace CameraCapture
                     duration = 0;
                 }
 
-                source.FrameCounter = (long)duration;
-                exposureField.Text = source.FrameCounter.ToString();
+                source.FrameCounter((long)duration);
+                exposureField.Text = source.FrameCounter().ToString();
             }
             catch (Exception ex)
             {
@@ -549,10 +547,10 @@ namespace CameraCapture
             {
                 // This cast only unboxes a double. That is why every list item is written as a
                 // double literal; a boxed int such as 1 would throw InvalidCastException here.
-                source.ExposureTime = (double)comboBox.SelectedItem;
+                source.ExposureTime((double)comboBox.SelectedItem);
                 // Truncated to whole seconds, so 0.05, 0.1 and 0.5 start the countdown at 0, and
                 // 2.0 starts it at 2.
-                source.lastExposureTime = (int)source.ExposureTime;
+                source.lastExposureTime = (int)source.ExposureTime();
             }
             catch (Exception ex)
             {
@@ -577,7 +575,7 @@ namespace CameraCapture
                 // Text that does not parse leaves the temperature unchanged.
                 if (Double.TryParse(textBox.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value))
                 {
-                    source.Temperature = value;
+                    source.Temperature(value);
                 }
             }
             catch (Exception ex)
@@ -594,7 +592,7 @@ namespace CameraCapture
 
             try
             {
-                source.Gain = (short)trackBar.Value;
+                source.Gain((short)trackBar.Value);
             }
             catch (Exception ex)
             {
@@ -664,31 +662,31 @@ namespace CameraCapture
                         // The offset is clamped to [0, FullWidth - 2]. Min runs before Max, so if
                         // FullWidth is below 2 the result is 0. For example, 5000 on a 1280-wide
                         // sensor becomes 1278.
-                        value = Math.Min(value, source.FullWidth - 2);
+                        value = Math.Min(value, source.FullWidth() - 2);
                         value = Math.Max(value, 0);
-                        source.StartX = value;
+                        source.StartX(value);
                     }
                     else if (name == "starty")
                     {
-                        value = Math.Min(value, source.FullHeight - 2);
+                        value = Math.Min(value, source.FullHeight() - 2);
                         value = Math.Max(value, 0);
-                        source.StartY = value;
+                        source.StartY(value);
                     }
                     else if (name == "width")
                     {
                         // Width is capped by the room left after the current StartX and is at
                         // least 1. With FullWidth 1280 and StartX 1000, entering 500 gives 280.
-                        value = Math.Min(value, source.FullWidth - source.StartX);
+                        value = Math.Min(value, source.FullWidth() - source.StartX());
                         value = Math.Max(value, 1);
-                        source.Width = value;
+                        source.Width(value);
                     }
                     else if (name == "height")
                     {
                         // Height is capped by the room left after the current StartY and is at
                         // least 1. With FullHeight 960 and StartY 900, entering 200 gives 60.
-                        value = Math.Min(value, source.FullHeight - source.StartY);
+                        value = Math.Min(value, source.FullHeight() - source.StartY());
                         value = Math.Max(value, 1);
-                        source.Height = value;
+                        source.Height(value);
                     }
 
                     RequestSensorInfoUpdate();
@@ -720,8 +718,8 @@ namespace CameraCapture
             {
                 // Combo index 0 means bin 1. The factor is capped at the camera maximum, so index
                 // 3 with MaxBinX 2 gives bin 2.
-                source.BinX = (short)Math.Min(comboBox.SelectedIndex + 1, source.MaxBinX);
-                source.BinY = (short)Math.Min(comboBox.SelectedIndex + 1, source.MaxBinY);
+                source.BinX((short)Math.Min(comboBox.SelectedIndex + 1, source.MaxBinX()));
+                source.BinY((short)Math.Min(comboBox.SelectedIndex + 1, source.MaxBinY()));
             }
             catch (Exception ex)
             {
@@ -790,7 +788,7 @@ namespace CameraCapture
                                     // source value into the control does not raise TextChanged and
                                     // send it straight back to the source.
                                     control.TextChanged -= OnTemperatureTextChanged;
-                                    control.Text = "Temperature: " + Math.Round(source.Temperature,2).ToString() + "°C";
+                                    control.Text = "Temperature: " + Math.Round(source.Temperature(),2).ToString() + "°C";
                                     control.TextChanged += OnTemperatureTextChanged;
                                 }
                             }
@@ -812,7 +810,7 @@ namespace CameraCapture
                                 if (control.Name == "exposure")
                                 {
                                     ((ComboBox)control).SelectedIndexChanged -= OnExposureChanged;
-                                    ((ComboBox)control).SelectedItem = source.ExposureTime;
+                                    ((ComboBox)control).SelectedItem = source.ExposureTime();
                                     ((ComboBox)control).SelectedIndexChanged += OnExposureChanged;
                                 }
                             }
@@ -832,7 +830,7 @@ namespace CameraCapture
                                 if (control.Name == "BinXY")
                                 {
                                     ((ComboBox)control).SelectedIndexChanged -= OnBinningChanged;
-                                    ((ComboBox)control).SelectedIndex = source.BinX - 1;
+                                    ((ComboBox)control).SelectedIndex = source.BinX() - 1;
                                     ((ComboBox)control).SelectedIndexChanged += OnBinningChanged;
                                 }
                             }
@@ -852,7 +850,7 @@ namespace CameraCapture
                                 if (control.Name == "startx")
                                 {
                                     control.TextChanged -= OnRoiTextChanged;
-                                    control.Text = source.StartX.ToString();
+                                    control.Text = source.StartX().ToString();
                                     control.TextChanged += OnRoiTextChanged;
                                 }
                             }
@@ -872,7 +870,7 @@ namespace CameraCapture
                                 if (control.Name == "starty")
                                 {
                                     control.TextChanged -= OnRoiTextChanged;
-                                    control.Text = source.StartY.ToString();
+                                    control.Text = source.StartY().ToString();
                                     control.TextChanged += OnRoiTextChanged;
                                 }
                             }
@@ -892,7 +890,7 @@ namespace CameraCapture
                                 if (control.Name == "width")
                                 {
                                     control.TextChanged -= OnRoiTextChanged;
-                                    control.Text = source.Width.ToString();
+                                    control.Text = source.Width().ToString();
                                     control.TextChanged += OnRoiTextChanged;
                                 }
                             }
@@ -912,7 +910,7 @@ namespace CameraCapture
                                 if (control.Name == "height")
                                 {
                                     control.TextChanged -= OnRoiTextChanged;
-                                    control.Text = source.Height.ToString();
+                                    control.Text = source.Height().ToString();
                                     control.TextChanged += OnRoiTextChanged;
                                 }
                             }
@@ -932,7 +930,7 @@ namespace CameraCapture
                                 if (control.Name == "pixelsizex")
                                 {
                                     control.TextChanged -= OnEquipmentTextChanged;
-                                    control.Text = "X pixel size: " + Math.Round(source.PixelSizeX, 3) + "microns";
+                                    control.Text = "X pixel size: " + Math.Round(source.PixelSizeX(), 3) + "microns";
                                     control.TextChanged += OnEquipmentTextChanged;
                                 }
                             }
@@ -952,7 +950,7 @@ namespace CameraCapture
                                 if (control.Name == "pixelsizey")
                                 {
                                     control.TextChanged -= OnEquipmentTextChanged;
-                                    control.Text = "Y pixel size: " + Math.Round(source.PixelSizeY, 3) + "microns";
+                                    control.Text = "Y pixel size: " + Math.Round(source.PixelSizeY(), 3) + "microns";
                                     control.TextChanged += OnEquipmentTextChanged;
                                 }
                             }
@@ -1010,9 +1008,9 @@ namespace CameraCapture
 
             // A zero count, or a click while saving, stops capture and resets the button. The
             // button therefore toggles between start and stop.
-            if (source.FrameCounter == 0 || source.Saving)
+            if (source.FrameCounter() == 0 || source.Saving())
             {
-                source.Saving = false;
+                source.Saving(false);
                 startexposureButton.Text = "Begin Capture";
                 return;
             }
@@ -1028,13 +1026,13 @@ namespace CameraCapture
             if (Program.ShowDialogOnSta(dialog) == DialogResult.OK)
             {
                 source.savePath = dialog.FileName;
-                source.Saving = true;
+                source.Saving(true);
                 source.AddFrameReadyHandler(new EventHandler<SizeEventArgs>(OnCaptureProgress));
                 startexposureButton.Text = "Stop Capture";
             }
             else
             {
-                source.Saving = false;
+                source.Saving(false);
                 startexposureButton.Text = "Begin Capture";
             }
         }
@@ -1043,29 +1041,29 @@ namespace CameraCapture
         {
             // This only flips the running flag. The button caption follows on the next frame-ready
             // callback.
-            source.Running = !source.Running;
+            source.Running(!source.Running());
         }
 
         private void UpdatePreviewState()
         {
             // The caption reflects the running flag, and the frame count is locked while saving.
-            showExposureButton.Text = source.Running ? "Stop" : "Preview";
-            exposureField.Enabled = !source.Saving && (source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming);
+            showExposureButton.Text = source.Running() ? "Stop" : "Preview";
+            exposureField.Enabled = !source.Saving() && (source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi);
         }
 
         private void UpdateCaptureState()
         {
-            exposureField.Enabled = !source.Saving && (source.sourceKind == CameraStates.none || source.sourceKind == CameraStates.streaming);
+            exposureField.Enabled = !source.Saving() && (source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi);
 
             // When saving has ended on its own, the button goes back to its start caption.
-            if (!source.Saving)
+            if (!source.Saving())
             {
                 startexposureButton.Text = "Begin Capture";
             }
 
             // The field shows the frames still to save. For example, 10 requested with 3 saved
             // shows 7.
-            exposureField.Text = (source.FrameCounter - source.savedCount).ToString();
+            exposureField.Text = (source.FrameCounter() - source.savedCount).ToString();
         }
 
         private void UpdateSensorInfo()
@@ -1073,8 +1071,8 @@ namespace CameraCapture
             // Zero or negative pixel size, width or height counts as 1, so an unset value never
             // yields a zero span. The result is in microns, which is why the label below divides
             // by 1000 to show mm.
-            double x_ccd_mm = (source.PixelSizeX > 0.0 ? source.PixelSizeX : 1) * (source.Width > 0 ? source.Width : 1);
-            double y_ccd_mm = (source.PixelSizeY > 0.0 ? source.PixelSizeY : 1) * (source.Height > 0 ? source.Height : 1);
+            double x_ccd_mm = (source.PixelSizeX() > 0.0 ? source.PixelSizeX() : 1) * (source.Width() > 0 ? source.Width() : 1);
+            double y_ccd_mm = (source.PixelSizeY() > 0.0 ? source.PixelSizeY() : 1) * (source.Height() > 0 ? source.Height() : 1);
 
             ccdWidthLabel.Text = "Used width: " + Math.Round(x_ccd_mm / 1000, 3).ToString() + "mm";
             // The width product is pixel size in microns times pixels, so dividing by focal length

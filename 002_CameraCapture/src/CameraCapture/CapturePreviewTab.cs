@@ -115,7 +115,7 @@ namespace CameraCapture
 			actions.DropDownItems.Add("Save FIT file", IconResources.SaveIcon, OnSaveFitClick);
 			actions.DropDownItems.Add("Save Bitmap file", IconResources.SaveIcon, OnSaveBitmapClick);
 			actions.DropDownItems.Add("Save Picture file", IconResources.SaveIcon, OnSavePictureClick);
-			if (source.sourceKind == CameraStates.CaptureMode || source.sourceKind == CameraStates.FileMode)
+			if (source.sourceKind == CameraStates.CaptureMode || source.sourceKind == CameraStates.SerVideo)
 			{
 				actions.DropDownItems.Add(new ToolStripSeparator());
 				actions.DropDownItems.Add("Start processing", IconResources.PlayIcon, OnStartProcessingClick);
@@ -181,12 +181,12 @@ namespace CameraCapture
 			snrLabel.BorderStyle = BorderStyle.FixedSingle;
 			snrLabel.Size = new Size(100, 18);
 			snrLabel.Location = new Point(130, 2);
-			snrLabel.Text = "S/N Ratio: " + source.LastMeasure.ToString("0.00");
+			snrLabel.Text = "S/N Ratio: " + source.LastMeasure().ToString("0.00");
 			statusBar.Controls.Add(snrLabel);
 			aduLabel.BorderStyle = BorderStyle.FixedSingle;
 			aduLabel.Size = new Size(120, 18);
 			aduLabel.Location = new Point(235, 2);
-			aduLabel.Text = "Average ADU: " + source.AverageAdu.ToString();
+			aduLabel.Text = "Average ADU: " + source.AverageAdu().ToString();
 			statusBar.Controls.Add(aduLabel);
 			pixelLabel.BorderStyle = BorderStyle.FixedSingle;
 			pixelLabel.Size = new Size(180, 18);
@@ -214,7 +214,7 @@ namespace CameraCapture
 
 		private void OnStartProcessingClick(object sender, EventArgs e)
 		{
-			source.Running = true;
+			source.Running(true);
 		}
 
 		private void OnResized(object sender, EventArgs e)
@@ -291,8 +291,8 @@ namespace CameraCapture
 					selecting = false;
 					// The end point is capped at the source size. Dragging left or up leaves the
 					// width or height negative.
-					selectionWidth = Math.Min(e.X, source.Width) - selectionStartX;
-					selectionHeight = Math.Min(e.Y, source.Height) - selectionStartY;
+					selectionWidth = Math.Min(e.X, source.Width()) - selectionStartX;
+					selectionHeight = Math.Min(e.Y, source.Height()) - selectionStartY;
 					RefreshImage();
 				}
 				PluginsPack.Util.OnPreviewMouseUp(source.sessionKey, e);
@@ -307,8 +307,8 @@ namespace CameraCapture
 			{
 				if (selecting && image != null)
 				{
-					selectionWidth = Math.Min(e.X, source.Width) - selectionStartX;
-					selectionHeight = Math.Min(e.Y, source.Height) - selectionStartY;
+					selectionWidth = Math.Min(e.X, source.Width()) - selectionStartX;
+					selectionHeight = Math.Min(e.Y, source.Height()) - selectionStartY;
 					RefreshImage();
 				}
 				PluginsPack.Util.OnPreviewMouseMove(source.sessionKey, e);
@@ -396,7 +396,7 @@ namespace CameraCapture
 			// The first frame drawn sets Running to false. Later frames leave Running unchanged.
 			if (!hasImage)
 			{
-				source.Running = false;
+				source.Running(false);
 			}
 			hasImage = true;
 			// Markers are drawn on a copy, so image keeps the unmarked pixels used by the ADU
@@ -422,11 +422,11 @@ namespace CameraCapture
 			pen.Dispose();
 			graphics.Dispose();
 			Show();
-			snrLabel.Text = "S/N Ratio: " + Math.Round(source.LastMeasure, 2);
-			aduLabel.Text = "Average ADU: " + source.AverageAdu.ToString();
-			if (source.sourceKind == CameraStates.CaptureMode || source.sourceKind == CameraStates.FileMode)
+			snrLabel.Text = "S/N Ratio: " + Math.Round(source.LastMeasure(), 2);
+			aduLabel.Text = "Average ADU: " + source.AverageAdu().ToString();
+			if (source.sourceKind == CameraStates.CaptureMode || source.sourceKind == CameraStates.SerVideo)
 			{
-				Text = source.DisplayName + " - Frame " + source.FrameIndex + "/" + source.frameTotal;
+				Text = source.DisplayName() + " - Frame " + source.FrameIndex() + "/" + source.frameTotal;
 			}
 		}
 

@@ -1359,7 +1359,7 @@ namespace CameraCapture
 
 		public void Dispose()
 		{
-			preview.Overlay.A(false);
+			preview.Overlay.Aligning = false;
 			if (reading)
 			{
 				reading = false;
@@ -1918,7 +1918,7 @@ namespace CameraCapture
 					{
 						// Depending on overlay state, the bitmap is built before or after Refresh.
 						// Only when Refresh runs first does the preview show the aligned frame.
-						if ((preview.Overlay.A() && !starPicked) || preview.Overlay.ha)
+						if ((preview.Overlay.Aligning && !starPicked) || preview.Overlay.manualAlign)
 						{
 							preview.SetImage(Utils.ReadRGBBitmap(processedFrame, Width(), Height()));
 							Refresh();
@@ -2063,9 +2063,9 @@ namespace CameraCapture
 			// The search box side is the shorter frame side scaled by a setting: 800 with a
 			// setting of 5 gives a 40-pixel box centred on the click. minSignal maps its setting
 			// onto 0..65535, so 10 gives 6553.
-			int num = (int)(Math.Min(Width(), Height()) * (double)preview.Overlay.hc / 100.0);
-			int minSignal = (int)(preview.Overlay.gw * 65535.0 / 100.0);
-			if (preview.Overlay.gz)
+			int num = (int)(Math.Min(Width(), Height()) * (double)preview.Overlay.searchRegion / 100.0);
+			int minSignal = (int)(preview.Overlay.starMass * 65535.0 / 100.0);
+			if (preview.Overlay.magneticStar)
 			{
 				star = Utils.findStar(processedFrame, new Rectangle(selectedX - num / 2, selectedY - num / 2, num, num), minSignal, Width(), Height());
 			}
@@ -2080,14 +2080,14 @@ namespace CameraCapture
 		{
 			try
 			{
-				if (preview.Overlay.A())
+				if (preview.Overlay.Aligning)
 				{
 					// On the first pass, reference stars are picked and tracking starts from them.
 					if (primaryStar == null)
 					{
 						primaryStar = new Star(new Point(0, 0), 10);
 						SelectStar(ref primaryStar);
-						if (preview.Overlay.gx || preview.Overlay.gy)
+						if (preview.Overlay.scalingEnabled || preview.Overlay.rotationEnabled)
 						{
 							secondaryStar = new Star(new Point(0, 0), 10);
 							SelectStar(ref secondaryStar);
@@ -2103,23 +2103,23 @@ namespace CameraCapture
 					}
 					else
 					{
-						if (preview.Overlay.ha)
+						if (preview.Overlay.manualAlign)
 						{
 							SelectStar(ref primaryStarTracked);
-							if (preview.Overlay.gx || preview.Overlay.gy)
+							if (preview.Overlay.scalingEnabled || preview.Overlay.rotationEnabled)
 							{
 								SelectStar(ref secondaryStarTracked);
 							}
 						}
 						// Later passes search around the last tracked centre, so tracking follows
 						// drift from frame to frame.
-						int num = (int)(Math.Min(Width(), Height()) * (double)preview.Overlay.hc / 100.0);
-						int minSignal = (int)(preview.Overlay.gw * 65535.0 / 100.0);
-						if (primaryStarTracked != null && preview.Overlay.gz)
+						int num = (int)(Math.Min(Width(), Height()) * (double)preview.Overlay.searchRegion / 100.0);
+						int minSignal = (int)(preview.Overlay.starMass * 65535.0 / 100.0);
+						if (primaryStarTracked != null && preview.Overlay.magneticStar)
 						{
 							primaryStarTracked = Utils.findStar(processedFrame, new Rectangle(primaryStarTracked.Center.X - num / 2, primaryStarTracked.Center.Y - num / 2, num, num), minSignal, Width(), Height());
 						}
-						if (secondaryStarTracked != null && preview.Overlay.gz)
+						if (secondaryStarTracked != null && preview.Overlay.magneticStar)
 						{
 							secondaryStarTracked = Utils.findStar(processedFrame, new Rectangle(secondaryStarTracked.Center.X - num / 2, secondaryStarTracked.Center.Y - num / 2, num, num), minSignal, Width(), Height());
 						}
@@ -2141,10 +2141,10 @@ namespace CameraCapture
 		{
 			// alternateSavedCount counts aligned frames, so alignment runs only while it is behind
 			// FrameIndex(). Each frame is aligned at most once.
-			if (preview.Overlay.A() && alternateSavedCount < FrameIndex())
+			if (preview.Overlay.Aligning && alternateSavedCount < FrameIndex())
 			{
 				UpdateStarTracking();
-				if (preview.Overlay.gx || preview.Overlay.gy)
+				if (preview.Overlay.scalingEnabled || preview.Overlay.rotationEnabled)
 				{
 					// Two-star modes need both reference stars. Until then the frame is left as it
 					// is.
@@ -2152,13 +2152,13 @@ namespace CameraCapture
 					{
 						return;
 					}
-					if (preview.Overlay.gx && !preview.Overlay.gy)
+					if (preview.Overlay.scalingEnabled && !preview.Overlay.rotationEnabled)
 					{
 						processedFrame = Utils.Traslate(processedFrame, Width(), Height(), new Size(primaryStar.Center.X - primaryStarTracked.Center.X, primaryStar.Center.Y - primaryStarTracked.Center.Y));
 						double scale = Utils.ScaleFactor(primaryStarTracked.Center, secondaryStarTracked.Center, primaryStar.Center, secondaryStar.Center);
 						processedFrame = Utils.Scale(processedFrame, Width(), Height(), scale);
 					}
-					else if (preview.Overlay.gx && preview.Overlay.gy)
+					else if (preview.Overlay.scalingEnabled && preview.Overlay.rotationEnabled)
 					{
 						double scale2 = Utils.ScaleFactor(primaryStarTracked.Center, secondaryStarTracked.Center, primaryStar.Center, secondaryStar.Center);
 						processedFrame = Utils.Scale(processedFrame, Width(), Height(), scale2);
@@ -2184,7 +2184,7 @@ namespace CameraCapture
 				alternateSavedCount++;
 				if (alternateSavedCount >= frameTotal)
 				{
-					preview.Overlay.A(false);
+					preview.Overlay.Aligning = false;
 				}
 			}
 		}

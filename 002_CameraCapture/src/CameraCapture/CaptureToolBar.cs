@@ -31,7 +31,7 @@ namespace CameraCapture
 			int left = 5;
 			// The toolbar name is the session key as text.
 			Name = source.sessionKey.ToString();
-			Text = source.DisplayName;
+			Text = source.DisplayName();
 			Label durationLabel = new Label();
 			durationLabel.Size = new Size(95, 18);
 			durationLabel.Location = new Point(left, 10);
@@ -39,14 +39,14 @@ namespace CameraCapture
 			Controls.Add(durationLabel);
 			left += 100;
 			durationBox.BorderStyle = BorderStyle.FixedSingle;
-			durationBox.Text = source.FrameCounter.ToString();
-			durationBox.Name = source.DisplayName;
+			durationBox.Text = source.FrameCounter().ToString();
+			durationBox.Name = source.DisplayName();
 			durationBox.Size = new Size(75, 23);
 			durationBox.Location = new Point(left, 8);
 			Controls.Add(durationBox);
 			left += 80;
 			captureButton.Text = "Begin Capture";
-			captureButton.Name = source.DisplayName;
+			captureButton.Name = source.DisplayName();
 			captureButton.FlatStyle = FlatStyle.Flat;
 			captureButton.Click += OnCaptureClick;
 			barIndex = index;
@@ -55,7 +55,7 @@ namespace CameraCapture
 			Controls.Add(captureButton);
 			left += 160;
 			previewButton.Text = "Start Preview";
-			previewButton.Name = source.DisplayName;
+			previewButton.Name = source.DisplayName();
 			previewButton.FlatStyle = FlatStyle.Flat;
 			previewButton.Click += OnPreviewClick;
 			previewButton.Size = new Size(155, 23);
@@ -64,7 +64,7 @@ namespace CameraCapture
 			left += 160;
 			Button disconnectButton = new Button();
 			disconnectButton.Text = "Disconnect this stream";
-			disconnectButton.Name = source.DisplayName;
+			disconnectButton.Name = source.DisplayName();
 			disconnectButton.FlatStyle = FlatStyle.Flat;
 			disconnectButton.Click += OnDisconnectClick;
 			disconnectButton.Size = new Size(155, 23);
@@ -103,8 +103,8 @@ namespace CameraCapture
 				{
 					duration = 0;
 				}
-				source.FrameCounter = duration;
-				durationBox.Text = source.FrameCounter.ToString();
+				source.FrameCounter(duration);
+				durationBox.Text = source.FrameCounter().ToString();
 			}
 			catch (Exception ex)
 			{
@@ -117,9 +117,9 @@ namespace CameraCapture
 			ApplyDuration();
 			// Acts as a toggle. A zero count or a capture already in progress stops saving and
 			// does not show the dialog.
-			if (source.FrameCounter == 0L || source.Saving)
+			if (source.FrameCounter() == 0L || source.Saving())
 			{
-				source.Saving = false;
+				source.Saving(false);
 				captureButton.Text = "Begin Capture";
 				return;
 			}
@@ -128,19 +128,19 @@ namespace CameraCapture
 			if (Program.ShowDialogOnSta(dialog) == DialogResult.OK)
 			{
 				source.savePath = dialog.FileName;
-				source.Saving = true;
+				source.Saving(true);
 				source.AddFrameReadyHandler(new EventHandler<SizeEventArgs>(OnFrameCaptured));
 				captureButton.Text = "Stop Capture";
 				return;
 			}
 			// Cancelling the dialog leaves saving off.
-			source.Saving = false;
+			source.Saving(false);
 			captureButton.Text = "Begin Capture";
 		}
 
 		private void OnPreviewClick(object sender, EventArgs e)
 		{
-			source.Running = !source.Running;
+			source.Running(!source.Running());
 		}
 
 		private void OnDisconnectClick(object sender, EventArgs e)
@@ -153,19 +153,19 @@ namespace CameraCapture
 
 		private void UpdatePreviewState()
 		{
-			previewButton.Text = source.Running ? "Stop Preview" : "Start Preview";
-			durationBox.Enabled = !source.Saving;
+			previewButton.Text = source.Running() ? "Stop Preview" : "Start Preview";
+			durationBox.Enabled = !source.Saving();
 		}
 
 		private void UpdateCaptureState()
 		{
-			durationBox.Enabled = !source.Saving;
-			if (!source.Saving)
+			durationBox.Enabled = !source.Saving();
+			if (!source.Saving())
 			{
 				captureButton.Text = "Begin Capture";
 			}
 			// Shows the frames still to save. A count of 50 with 12 saved shows 38.
-			durationBox.Text = (source.FrameCounter - source.savedCount).ToString();
+			durationBox.Text = (source.FrameCounter() - source.savedCount).ToString();
 		}
 	}
 }

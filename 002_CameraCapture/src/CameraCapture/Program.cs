@@ -8,6 +8,12 @@ namespace CameraCapture
 {
 	internal class Program
 	{
+		[STAThread]
+		private static void Main()
+		{
+			Run();
+		}
+
 		public static void Run()
 		{
 			// Runs before the error handlers are registered, so its failures are only written to

@@ -217,7 +217,7 @@ namespace RALVILOR
                 menu.LayoutStyle = ToolStripLayoutStyle.HorizontalStackWithOverflow;
                 ToolStripMenuItem item = new ToolStripMenuItem("File");
                 item.DropDownItems.Add("Open Files", IconResources.bk(), OnOpenFilesClick);
-                if (!Program.IsUnixPlatform())
+                if (!Program.IsUnixPlatform)
                 {
                     item.DropDownItems.Add("Connect ASCOM Camera", IconResources.L(), OnConnectAscomClick);
                 }
