@@ -837,8 +837,8 @@ namespace AstroFiles
         }
 
         /// <summary>
-        /// Same decode as ReadIntArray, but each value is written three times for an interleaved
-        /// RGB layout.
+        /// Decodes like ReadIntArray, but without the top-bit flip, since SER samples are unsigned,
+        /// and each value is written three times for an interleaved RGB layout.
         /// </summary>
         public ushort[] ReadIntRGBArray(int n = 0)
         {
@@ -867,7 +867,7 @@ namespace AstroFiles
                                     for (var z = 0; z < Header.BytesPerPixel; z++)
                                     {
                                         temp <<= 8;
-                                        temp += (ushort)(buffer[(x * Header.BytesPerPixel) + z] ^ 0x80);
+                                        temp += buffer[(x * Header.BytesPerPixel) + z];
                                     }
                                 }
                                 else
@@ -875,7 +875,7 @@ namespace AstroFiles
                                     for (var z = Header.BytesPerPixel - 1; z >= 0; z--)
                                     {
                                         temp <<= 8;
-                                        temp += (ushort)(buffer[(x * Header.BytesPerPixel) + z] ^ 0x80);
+                                        temp += buffer[(x * Header.BytesPerPixel) + z];
                                     }
                                 }
                                 retval[x * 3 + 0] = temp;

@@ -307,7 +307,26 @@ namespace CameraCapture
             toolTip.SetToolTip(roiBox, "Sets the height of this camera");
             roiBox.Text = source.Height().ToString();
             roiBox.TextChanged += OnRoiTextChanged;
+            top += 26;
             group.Controls.Add(roiBox);
+            
+            label = new Label();
+            label.Size = new Size(50, 23);
+            label.Location = new Point(left, top);
+            label.Text = "Binning";
+            group.Controls.Add(label);
+            
+            ComboBox binCombo = new ComboBox();
+            binCombo.FlatStyle = FlatStyle.Flat;
+            binCombo.DropDownStyle = ComboBoxStyle.DropDownList;
+            binCombo.Name = "BinXY";
+            binCombo.Size = new Size(50, 23);
+            binCombo.Location = new Point(left + 55, top);
+            toolTip.SetToolTip(binCombo, "Sets the binning of this camera");
+            binCombo.Items.AddRange(new object[] { "1", "2", "3", "4" });
+            binCombo.SelectedIndex = Math.Max(0, Math.Min(3, source.BinX() - 1));
+            binCombo.SelectedIndexChanged += OnBinningChanged;
+            group.Controls.Add(binCombo);
             
             group.Size = new Size(160, 160);
             group.Location = new Point(340, 15);

@@ -197,8 +197,9 @@ namespace CameraCapture
 
 		public void SetImage(Bitmap bitmap)
 		{
-			// The bitmap is cloned, so the caller may dispose or reuse its bitmap after this call.
-			image = (Bitmap)bitmap.Clone();
+			// The bitmap is copied, so the caller may dispose or reuse its bitmap after this call. The
+			// copy has 32 bits per pixel, since libgdiplus paints 24-bit bitmaps blank.
+			image = new Bitmap(bitmap);
 			RefreshImage();
 		}
 
@@ -393,12 +394,6 @@ namespace CameraCapture
 
 		private void DrawImage()
 		{
-			// The first frame drawn sets Running to false. Later frames leave Running unchanged.
-			if (!hasImage)
-			{
-				source.Running(false);
-			}
-			hasImage = true;
 			// Markers are drawn on a copy, so image keeps the unmarked pixels used by the ADU
 			// readout.
 			preview.Image = (Bitmap)image.Clone();
@@ -428,6 +423,13 @@ namespace CameraCapture
 			{
 				Text = source.DisplayName() + " - Frame " + source.FrameIndex() + "/" + source.frameTotal;
 			}
+			// The first frame drawn sets Running to false, after its number is shown. Later frames
+			// leave Running unchanged.
+			if (!hasImage)
+			{
+				source.Running(false);
+			}
+			hasImage = true;
 		}
 
 		private void UpdateLayout()

@@ -1582,9 +1582,9 @@ namespace CameraCapture
 							aperture = fitFile.Header.Diameter;
 							rawFrame = ApplyDarkFrame(fitFile.ReadIntRGBArray(fitFile.Header.FrameCount), Width(), Height());
 							// Debayering runs only for modes 0..3, which map onto BayerType by
-							// adding 16. Higher modes keep the raw frame. The same rule applies in
+							// adding 8. Higher modes keep the raw frame. The same rule applies in
 							// every reader below.
-							rawFrame = ((BayerMode() < 4) ? Utils.DeBayer(rawFrame, (BayerType)(BayerMode() + 16), Width(), Height()) : rawFrame);
+							rawFrame = ((BayerMode() < 4) ? Utils.DeBayer(rawFrame, (BayerType)(BayerMode() + 8), Width(), Height()) : rawFrame);
 							fitFile.Dispose();
 						}
 						SaveFrame(rawFrame);
@@ -1625,7 +1625,7 @@ namespace CameraCapture
 						if (sourceKind == CameraStates.SerVideo)
 						{
 							rawFrame = ApplyDarkFrame(serFile.ReadIntRGBArray(FrameIndex()), Width(), Height());
-							rawFrame = ((BayerMode() < 4) ? Utils.DeBayer(rawFrame, (BayerType)(BayerMode() + 16), Width(), Height()) : rawFrame);
+							rawFrame = ((BayerMode() < 4) ? Utils.DeBayer(rawFrame, (BayerType)(BayerMode() + 8), Width(), Height()) : rawFrame);
 						}
 						SaveFrame(rawFrame);
 						PublishFitsBlob(rawFrame);
@@ -1690,6 +1690,8 @@ namespace CameraCapture
 						case ".fit":
 						case ".fits":
 						case ".fits.z":
+						case ".gz":
+						case ".z":
 							using (FitFile fitFile = new FitFile(path))
 							{
 								fitFile.ReadHeader();
@@ -1712,7 +1714,7 @@ namespace CameraCapture
 							}
 							break;
 						}
-						rawFrame = ((BayerMode() < 4) ? Utils.DeBayer(rawFrame, (BayerType)(BayerMode() + 16), Width(), Height()) : rawFrame);
+						rawFrame = ((BayerMode() < 4) ? Utils.DeBayer(rawFrame, (BayerType)(BayerMode() + 8), Width(), Height()) : rawFrame);
 						SaveFrame(rawFrame);
 						PublishFitsBlob(rawFrame);
 						FrameIndex(FrameIndex() + 1);
@@ -1765,7 +1767,7 @@ namespace CameraCapture
 								// It is widened to interleaved RGB before dark subtraction, so
 								// every later stage sees width * height * 3 samples.
 								rawFrame = ApplyDarkFrame(ConvertToRgb((int[,])ascomCamera.ImageArray), Width(), Height());
-								rawFrame = ((BayerMode() < 4) ? Utils.DeBayer(rawFrame, (BayerType)(BayerMode() + 16), Width(), Height()) : rawFrame);
+								rawFrame = ((BayerMode() < 4) ? Utils.DeBayer(rawFrame, (BayerType)(BayerMode() + 8), Width(), Height()) : rawFrame);
 								SaveFrame(rawFrame);
 								PublishFitsBlob(rawFrame);
 								TryProcessFrame(this);

@@ -537,6 +537,14 @@ namespace RALVILOR
             CaptureSource capture = new CaptureSource(device, MainForm.windowMode, deviceName);
             tabs.Controls.Add(capture.preview);
             sessions.Add(capture.sessionKey, capture);
+            CaptureToolBar toolbar = new CaptureToolBar(capture, MainForm.windowMode);
+            toolbar.DisconnectRequested += OnPanelClosed;
+            capture.preview.CloseRequested += delegate (object sender, EventArgs e)
+            {
+                OnPanelClosed(toolbar, e);
+            };
+            Controls.Add(toolbar);
+            toolbarHeight += toolbar.Height;
 
             OnResized(null, null);
         }
