@@ -290,11 +290,12 @@ namespace AstroFiles
                             for (var j = 0; j < 2; j++)
                             {
                                 value <<= 8;
-                                // Samples are big-endian, high byte first, and each byte is XORed
-                                // with 0x80 as it is combined. For example, bytes 0x80, 0x00
-                                // become 0x00, 0x80, giving 0x0080. Only the first two bytes of
-                                // each pixel are used, whatever BytesPerPixel is.
-                                value |= (ushort)(buffer[i * this.Header.BytesPerPixel + j] ^ 0x80);
+                                // Samples are big-endian signed, high byte first, and the high
+                                // byte is XORed with 0x80, which adds the 32768 offset (BZERO) of
+                                // unsigned data. For example, bytes 0x80, 0x05 give 0x0005. Only
+                                // the first two bytes of each pixel are used, whatever
+                                // BytesPerPixel is.
+                                value |= (ushort)(buffer[i * this.Header.BytesPerPixel + j] ^ (j == 0 ? 0x80 : 0));
                             }
                             array[(i * 3) + 2] = value;
 
@@ -307,7 +308,7 @@ namespace AstroFiles
                                 for (var j = 0; j < 2; j++)
                                 {
                                     value <<= 8;
-                                    value |= (ushort)(buffer[layerSize + i * this.Header.BytesPerPixel + j] ^ 0x80);
+                                    value |= (ushort)(buffer[layerSize + i * this.Header.BytesPerPixel + j] ^ (j == 0 ? 0x80 : 0));
                                 }
                                 array[(i * 3) + 1] = value;
 
@@ -315,7 +316,7 @@ namespace AstroFiles
                                 for (var j = 0; j < 2; j++)
                                 {
                                     value <<= 8;
-                                    value |= (ushort)(buffer[layerSize * 2 + i * this.Header.BytesPerPixel + j] ^ 0x80);
+                                    value |= (ushort)(buffer[layerSize * 2 + i * this.Header.BytesPerPixel + j] ^ (j == 0 ? 0x80 : 0));
                                 }
                                 array[(i * 3) + 0] = value;
                             }
@@ -367,7 +368,7 @@ namespace AstroFiles
                                 for (var l = 0; l < 2; l++)
                                 {
                                     value <<= 8;
-                                    value |= (ushort)(buffer[k * this.Header.BytesPerPixel + l] ^ 0x80);
+                                    value |= (ushort)(buffer[k * this.Header.BytesPerPixel + l] ^ (l == 0 ? 0x80 : 0));
                                 }
 
                                 array[i, j] = value;
@@ -413,7 +414,7 @@ namespace AstroFiles
                             for (var j = 0; j < 2; j++)
                             {
                                 value <<= 8;
-                                value += (ushort)(buffer[i * this.Header.BytesPerPixel + j] ^ 0x80);
+                                value += (ushort)(buffer[i * this.Header.BytesPerPixel + j] ^ (j == 0 ? 0x80 : 0));
                             }
                             array[i] = (ushort)value;
                         }
@@ -515,11 +516,11 @@ namespace AstroFiles
                 // Input is interleaved three samples per pixel and is written as three separate
                 // planes. Element i+2 goes to the first plane, which mirrors ReadIntRGBArray,
                 // where the first plane lands in slot i*3+2. Each value is halved, XORed with
-                // 0x8080 and byte-swapped. For example, 0x0200 becomes 0x0100, then 0x8180 after
+                // 0x8000 and byte-swapped. For example, 0x0200 becomes 0x0100, then 0x8100 after
                 // the XOR, and is stored byte-swapped.
-                arr[(j) + 0] = Utils.ChangeEndianness((ushort)((p[i + 2] >> 1) ^ 0x8080));
-                arr[(j) + (w * h * 1)] = Utils.ChangeEndianness((ushort)((p[i + 1] >> 1) ^ 0x8080));
-                arr[(j) + (w * h * 2)] = Utils.ChangeEndianness((ushort)((p[i + 0] >> 1) ^ 0x8080));
+                arr[(j) + 0] = Utils.ChangeEndianness((ushort)((p[i + 2] >> 1) ^ 0x8000));
+                arr[(j) + (w * h * 1)] = Utils.ChangeEndianness((ushort)((p[i + 1] >> 1) ^ 0x8000));
+                arr[(j) + (w * h * 2)] = Utils.ChangeEndianness((ushort)((p[i + 0] >> 1) ^ 0x8000));
                 j++;
             }
             var arr2 = new byte[size * 2];

@@ -1439,6 +1439,11 @@ namespace CameraCapture
 				new INDISwitch("CCD_COMPRESS", "Compress", false),
 				new INDISwitch("CCD_RAW", "Raw", true)
 			}));
+			driver.GetDevice(indiDeviceId).AddSwitchVector(new ISwitchVector(indiDeviceId, "RALVILOR_STREAMING", "Streaming", "Main Control", "rw", "OneOfMany", new System.Collections.Generic.List<INDISwitch>
+			{
+				new INDISwitch("RALVILOR_STREAMING_ON", "On", false),
+				new INDISwitch("RALVILOR_STREAMING_OFF", "Off", true)
+			}));
 			driver.GetDevice(indiDeviceId).AddSwitchVector(new ISwitchVector(indiDeviceId, "CCD_FRAME_TYPE", "Frame Type", "Image Settings", "rw", "OneOfMany", new System.Collections.Generic.List<INDISwitch>
 			{
 				new INDISwitch("FRAME_LIGHT", "Light", true),
@@ -1526,6 +1531,8 @@ namespace CameraCapture
 					header.Height = Height();
 					header.Width = Width();
 					header.Instrument = instrument;
+					header.BitsPerPixel = 16;
+					header.BytesPerPixel = 2;
 					header.MaxADU = 2147483647.0;
 					header.Observer = observer;
 					header.PixelSizeX = PixelSizeX();

@@ -230,6 +230,10 @@ namespace RALVILOR
                 menu.Items.Add(item);
                 item = new ToolStripMenuItem("Actions");
                 item.DropDownItems.Add("Start Server", IconResources.CZ(), OnServerToggleClick);
+                TextBox addressBox = new TextBox();
+                addressBox.Text = ServerAddress;
+                addressBox.TextChanged += OnAddressChanged;
+                item.DropDownItems.Add(new ToolStripControlHost(addressBox));
                 menu.Items.Add(item);
                 item = new ToolStripMenuItem("?");
                 item.DropDownItems.Add("Enter Serial", null, delegate (object sender, EventArgs e)

@@ -1,0 +1,77 @@
+using System;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using AstroFiles;
+
+namespace Tests
+{
+	/// <summary>
+	/// Frames the tests make: interleaved RGB samples with a star on a dark sky, written by the
+	/// program's own FitFile.
+	/// </summary>
+	internal static class Frames
+	{
+		public static string Folder()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "ralvilor-tests", Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			return folder;
+		}
+
+		public static ushort[] Star(int width, int height, int starX, int starY, ushort sky = 1000, ushort peak = 60000)
+		{
+			ushort[] frame = new ushort[width * height * 3];
+			for (int y = 0; y < height; y++)
+			{
+				for (int x = 0; x < width; x++)
+				{
+					int distance = (x - starX) * (x - starX) + (y - starY) * (y - starY);
+					ushort value = distance <= 9 ? peak : sky;
+					for (int c = 0; c < 3; c++)
+					{
+						frame[(x + y * width) * 3 + c] = value;
+					}
+				}
+			}
+			return frame;
+		}
+
+		public static string WriteFits(string path, ushort[] frame, int width, int height, double exposure = 1.0)
+		{
+			using (FitFile file = new FitFile(path))
+			{
+				file.WriteHeader(new Header { Width = width, Height = height, BitsPerPixel = 16, BytesPerPixel = 2, FrameCount = 3, ExpTime = exposure, BinX = 1, BinY = 1 });
+				file.WriteFrame(frame);
+			}
+			return path;
+		}
+
+		public static Collection<string> StarFiles(string folder, int count, int width = 64, int height = 48)
+		{
+			Collection<string> files = new Collection<string>();
+			for (int i = 0; i < count; i++)
+			{
+				files.Add(WriteFits(Path.Combine(folder, "star" + i + ".fits"), Star(width, height, 20 + i * 3, 20 + i), width, height, 2.5));
+			}
+			return files;
+		}
+
+		public static FitFile ReadFits(string path)
+		{
+			FitFile file = new FitFile(path);
+			file.ReadHeader();
+			return file;
+		}
+
+		public static int FreePort()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+	}
+}
