@@ -95,6 +95,15 @@ namespace Tests
 				Assert.Equal(1024, source.Height());
 				Assert.Equal(1280, source.FullWidth());
 
+				// Binned frames keep the frame's size on the sensor.
+				source.BinX(2);
+				source.BinY(2);
+				long seen = source.FrameIndex();
+				Assert.True(StartTests.Wait(() => source.FrameIndex() > seen + 2, 30));
+				Assert.Equal(640, source.Width());
+				Assert.Equal(512, source.Height());
+				Assert.Equal("1280", GetProperty(port, "CCD Simulator.CCD_FRAME.WIDTH"));
+
 				source.StartX(16);
 				Assert.True(StartTests.Wait(() => GetProperty(port, "CCD Simulator.CCD_FRAME.X") == "16"));
 			}

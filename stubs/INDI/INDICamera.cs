@@ -227,15 +227,22 @@ namespace INDI
 
 		/// <summary>
 		/// Sends the whole vector with one element changed, since drivers read every element of a
-		/// new vector.
+		/// new vector. The element takes the new value here at once, so that a second change sent
+		/// before the server answers keeps the first.
 		/// </summary>
 		private void SetNumber(string vector, string element, double value)
 		{
 			INumberVector numbers = Device == null ? null : Device.GetVector(vector) as INumberVector;
-			KeyValuePair<string, string>[] values = numbers == null
-				? new[] { new KeyValuePair<string, string>(element, IVector.Format(value)) }
-				: numbers.Values.Select(n => new KeyValuePair<string, string>(n.name, IVector.Format(n.name == element ? value : n.value))).ToArray();
-			client.SendNewValues(Name, vector, "Number", values);
+			if (numbers == null)
+			{
+				client.SendNewValues(Name, vector, "Number", new KeyValuePair<string, string>(element, IVector.Format(value)));
+				return;
+			}
+			foreach (INDINumber number in numbers.Values.Where(n => n.name == element))
+			{
+				number.value = value;
+			}
+			client.SendNewValues(Name, vector, "Number", numbers.Values.Select(n => new KeyValuePair<string, string>(n.name, IVector.Format(n.value))).ToArray());
 		}
 
 		private void OnUpdated(object sender, VectorEventArgs e)

@@ -1580,8 +1580,9 @@ namespace CameraCapture
 							BayerOffsetY(fitFile.Header.BayerY);
 							PixelSizeX(fitFile.Header.PixelSizeX);
 							PixelSizeY(fitFile.Header.PixelSizeY);
-							Width(fitFile.Header.Width);
-							Height(fitFile.Header.Height);
+							// The frame comes binned, while Width and Height take sensor pixels.
+							Width(fitFile.Header.Width * BinX());
+							Height(fitFile.Header.Height * BinY());
 							observer = fitFile.Header.Observer;
 							instrument = fitFile.Header.Instrument;
 							telescope = fitFile.Header.Telescope;
