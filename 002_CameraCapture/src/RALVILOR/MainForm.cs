@@ -556,6 +556,9 @@ namespace RALVILOR
         internal void RemoveTab(int sessionKey)
         {
             CaptureSource capture = (CaptureSource)sessions[sessionKey];
+            // The focus leaves the page first: Mono's TabControl throws when the page it removes
+            // holds the focus.
+            tabs.Focus();
             tabs.Controls.Remove(capture.preview);
             sessions.Remove(capture.sessionKey);
             capture.Dispose();
