@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using AstroFiles;
+using CameraCapture;
 
 namespace Tests
 {
@@ -27,8 +28,7 @@ namespace Tests
 			{
 				for (int x = 0; x < width; x++)
 				{
-					int distance = (x - starX) * (x - starX) + (y - starY) * (y - starY);
-					ushort value = distance <= 9 ? peak : sky;
+					ushort value = Math.Abs(x - starX) <= 3 && Math.Abs(y - starY) <= 3 ? peak : sky;
 					for (int c = 0; c < 3; c++)
 					{
 						frame[(x + y * width) * 3 + c] = value;
@@ -56,6 +56,38 @@ namespace Tests
 				files.Add(WriteFits(Path.Combine(folder, "star" + i + ".fits"), Star(width, height, 20 + i * 3, 20 + i), width, height, 2.5));
 			}
 			return files;
+		}
+
+		/// <summary>
+		/// Builds a source as MainForm.AddTab does and waits until it has read all its frames.
+		/// </summary>
+		public static CaptureSource Open(object device)
+		{
+			StartTests.CompilePlugins();
+			CaptureSource source = new CaptureSource(device, 0);
+			Replayed(source);
+			return source;
+		}
+
+		public static void Replayed(CaptureSource source)
+		{
+			if (!StartTests.Wait(() => !source.Running()))
+			{
+				throw new TimeoutException("The source did not read all its frames");
+			}
+		}
+
+		/// <summary>
+		/// The frame the preview shows, as Save FIT file writes it.
+		/// </summary>
+		public static ushort[] Shown(CaptureSource source)
+		{
+			string path = Path.Combine(Folder(), "shown.fits");
+			source.SaveCurrentFrame(path);
+			using (FitFile file = ReadFits(path))
+			{
+				return file.ReadIntRGBArray(file.Header.FrameCount);
+			}
 		}
 
 		public static FitFile ReadFits(string path)

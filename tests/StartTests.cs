@@ -19,9 +19,7 @@ namespace Tests
 		[Fact]
 		public void MainWindowBuildsItsMenus()
 		{
-			MainForm form = new MainForm();
-			form.OnLoad(null, null);
-			SplashForm.CloseForm(true);
+			MainForm form = NewMainForm();
 			string[] menus = form.MainMenuStrip.Items.Cast<ToolStripMenuItem>().Select(item => item.Text).ToArray();
 			Assert.Equal(new[] { "File", "Actions", "?" }, menus);
 			string[] files = ((ToolStripMenuItem)form.MainMenuStrip.Items[0]).DropDownItems.Cast<ToolStripItem>().Select(item => item.Text).ToArray();
@@ -95,6 +93,20 @@ namespace Tests
 				source.Dispose();
 			}
 			Assert.False(camera.Connected);
+		}
+
+		/// <summary>
+		/// A main window, loaded while its splash is up, as at start; the splash is then closed.
+		/// </summary>
+		internal static MainForm NewMainForm()
+		{
+			SplashForm previous = SplashForm.Current;
+			MainForm form = new MainForm();
+			Assert.True(Wait(() => SplashForm.Current != previous && SplashForm.Current.IsHandleCreated));
+			form.OnLoad(null, null);
+			SplashForm.CloseForm(true);
+			Assert.True(Wait(() => !SplashForm.Current.IsHandleCreated));
+			return form;
 		}
 
 		private static bool compiled;

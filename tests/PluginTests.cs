@@ -1,0 +1,38 @@
+using System.Linq;
+using System.Windows.Forms;
+using CameraCapture;
+using PluginsPack;
+using Xunit;
+
+namespace Tests
+{
+	public class PluginTests
+	{
+		[Fact]
+		public void ExamplePluginProcessesEachSessionsFrames()
+		{
+			CaptureSource first = Frames.Open(Frames.StarFiles(Frames.Folder(), 1));
+			CaptureSource second = Frames.Open(Frames.StarFiles(Frames.Folder(), 1));
+			try
+			{
+				ToolStripMenuItem menu = first.preview.Controls.OfType<MenuStrip>().Single().Items.OfType<ToolStripMenuItem>().Single(item => item.Text == "Plugins");
+				Assert.Equal("Gain", menu.DropDownItems[0].Text);
+				AlgorForm gain = first.preview.Controls.OfType<AlgorForm>().Single();
+				Assert.NotSame(gain, second.preview.Controls.OfType<AlgorForm>().Single());
+				ushort[] frame = { 100, 200, 40000 };
+				// Disabled, the frame passes unchanged.
+				Assert.Equal(frame, first.RunPlugins(frame, this));
+				gain.Controls.OfType<CheckBox>().Single(box => box.Name == "enable").Checked = true;
+				Assert.Equal(new ushort[] { 200, 400, 65535 }, first.RunPlugins(frame, this));
+				Assert.Equal(new ushort[] { 100, 200, 40000 }, frame);
+				// The other session's plug-in stays off.
+				Assert.Equal(frame, second.RunPlugins(frame, this));
+			}
+			finally
+			{
+				first.Dispose();
+				second.Dispose();
+			}
+		}
+	}
+}
