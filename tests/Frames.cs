@@ -71,7 +71,8 @@ namespace Tests
 
 		public static void Replayed(CaptureSource source)
 		{
-			if (!StartTests.Wait(() => !source.Running()))
+			// The reader rewinds to frame 0 once the last frame is processed.
+			if (!StartTests.Wait(() => !source.Running() && source.FrameIndex() == 0))
 			{
 				throw new TimeoutException("The source did not read all its frames");
 			}

@@ -26,7 +26,7 @@ namespace Tests
 			INDIClient quiet = new INDIClient();
 			try
 			{
-				Assert.True(StartTests.Wait(() => !source.Running()));
+				Frames.Replayed(source);
 				MainForm.StartServer();
 				Assert.True(MainForm.IsServerRunning());
 				client.Connect("127.0.0.1", port);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using CameraCapture;
@@ -8,6 +9,25 @@ namespace Tests
 {
 	public class PluginTests
 	{
+		[Fact]
+		public void PluginErrorsAreShownAndSourcesStillWork()
+		{
+			StartTests.CompilePlugins();
+			string folder = Frames.Folder();
+			File.WriteAllText(Path.Combine(folder, "Broken.cs"), "public class Broken : PluginsPack.AlgorForm { int x = ; }");
+			try
+			{
+				Assert.Equal("Error evaluating plugins", StartTests.BoxShownBy(() => Util.InitCompiler(folder + "/"), "Error evaluating plugins", "Errors evaluating plugins"));
+				CaptureSource source = Frames.Open(Frames.StarFiles(Frames.Folder(), 1));
+				Assert.Equal(64, source.Width());
+				source.Dispose();
+			}
+			finally
+			{
+				StartTests.CompilePlugins(true);
+			}
+		}
+
 		[Fact]
 		public void ExamplePluginProcessesEachSessionsFrames()
 		{

@@ -43,24 +43,7 @@ namespace Tests
 			Type serialForm = typeof(MainForm).GetNestedType("SerialForm", BindingFlags.NonPublic);
 			Form form = (Form)Activator.CreateInstance(serialForm);
 			form.Controls.OfType<TextBox>().Single().Text = "1234-5678-ABCD";
-			string shown = null;
-			// The result is told in a message box, closed here once it is open.
-			Thread closer = new Thread(() =>
-			{
-				for (int wait = 0; wait < 300 && shown == null; wait++)
-				{
-					Thread.Sleep(100);
-					Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "DEMO" || f.Text == "LITE" || f.Text == "FULL");
-					if (box != null)
-					{
-						shown = box.Text;
-						box.Invoke((MethodInvoker)box.Close);
-					}
-				}
-			});
-			closer.Start();
-			serialForm.GetMethod("OnOkClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
-			closer.Join();
+			string shown = BoxShownBy(() => serialForm.GetMethod("OnOkClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty }), "DEMO", "LITE", "FULL");
 			Assert.Equal("DEMO", shown);
 			Assert.Equal(0, MainForm.licenseType);
 			// The demo path removes what was stored.
@@ -100,6 +83,8 @@ namespace Tests
 		/// </summary>
 		internal static MainForm NewMainForm()
 		{
+			// As Program.Run does first: the shipped plug-ins go to the folder that OnLoad compiles.
+			Program.CopyDirectory(Path.Combine(Path.GetDirectoryName(typeof(StartTests).Assembly.Location), "plugins"), Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/RALVILOR/plugins/", true);
 			SplashForm previous = SplashForm.Current;
 			MainForm form = new MainForm();
 			Assert.True(Wait(() => SplashForm.Current != previous && SplashForm.Current.IsHandleCreated));
@@ -109,14 +94,40 @@ namespace Tests
 			return form;
 		}
 
+		/// <summary>
+		/// Runs an action that tells its result in a message box, and closes the box once it is
+		/// open; returns its title.
+		/// </summary>
+		internal static string BoxShownBy(Action action, params string[] titles)
+		{
+			string shown = null;
+			Thread closer = new Thread(() =>
+			{
+				for (int wait = 0; wait < 300 && shown == null; wait++)
+				{
+					Thread.Sleep(100);
+					Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => titles.Contains(f.Text));
+					if (box != null)
+					{
+						shown = box.Text;
+						box.Invoke((MethodInvoker)box.Close);
+					}
+				}
+			});
+			closer.Start();
+			action();
+			closer.Join();
+			return shown;
+		}
+
 		private static bool compiled;
 
 		/// <summary>
 		/// Compiles the shipped plug-ins, as the program does at start before any source opens.
 		/// </summary>
-		internal static void CompilePlugins()
+		internal static void CompilePlugins(bool again = false)
 		{
-			if (!compiled)
+			if (!compiled || again)
 			{
 				PluginsPack.Util.InitCompiler(Path.Combine(Path.GetDirectoryName(typeof(StartTests).Assembly.Location), "plugins") + "/");
 				compiled = true;

@@ -101,9 +101,11 @@ namespace PluginsPack
             Hashtable pluginsTable = new Hashtable();
             try
             {
-                var types = asm.GetTypes();
+                // The session's collections come first, so that a session gets them even when
+                // no plug-in compiled.
                 PluginsEnabled.Add(hash, new Collection<AlgorForm>());
                 plugins.Add(hash, new Collection<AlgorForm>());
+                var types = asm.GetTypes();
                 foreach (var t in types)
                 {
                     // Only direct subclasses qualify; a plugin derived from another plugin is
