@@ -324,7 +324,7 @@ namespace CameraCapture
             binCombo.Location = new Point(left + 55, top);
             toolTip.SetToolTip(binCombo, "Sets the binning of this camera");
             binCombo.Items.AddRange(new object[] { "1", "2", "3", "4" });
-            binCombo.SelectedIndex = Math.Max(0, Math.Min(3, source.BinX() - 1));
+            binCombo.SelectedIndex = source.BinX() - 1;
             binCombo.SelectedIndexChanged += OnBinningChanged;
             group.Controls.Add(binCombo);
             
