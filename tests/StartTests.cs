@@ -84,7 +84,7 @@ namespace Tests
 		internal static MainForm NewMainForm()
 		{
 			// As Program.Run does first: the shipped plug-ins go to the folder that OnLoad compiles.
-			Program.CopyDirectory(Path.Combine(Path.GetDirectoryName(typeof(StartTests).Assembly.Location), "plugins"), Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/RALVILOR/plugins/", true);
+			Program.CopyDirectory(ShippedPlugins, Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/RALVILOR/plugins/", true);
 			SplashForm previous = SplashForm.Current;
 			MainForm form = new MainForm();
 			Assert.True(Wait(() => SplashForm.Current != previous && SplashForm.Current.IsHandleCreated));
@@ -120,6 +120,11 @@ namespace Tests
 			return shown;
 		}
 
+		/// <summary>
+		/// The plugins folder that the build copies beside the program.
+		/// </summary>
+		private static readonly string ShippedPlugins = Path.Combine(Path.GetDirectoryName(typeof(StartTests).Assembly.Location), "plugins");
+
 		private static bool compiled;
 
 		/// <summary>
@@ -129,7 +134,7 @@ namespace Tests
 		{
 			if (!compiled || again)
 			{
-				PluginsPack.Util.InitCompiler(Path.Combine(Path.GetDirectoryName(typeof(StartTests).Assembly.Location), "plugins") + "/");
+				PluginsPack.Util.InitCompiler(ShippedPlugins + "/");
 				compiled = true;
 			}
 		}

@@ -177,7 +177,7 @@ namespace INDI
 		{
 			get
 			{
-				IVector vector = Device == null ? null : Device.GetVector("CCD_TEMPERATURE");
+				IVector vector = Device?.GetVector("CCD_TEMPERATURE");
 				return vector != null && vector.Perm != "ro";
 			}
 		}
@@ -202,25 +202,25 @@ namespace INDI
 
 		private double Number(string vector, string element)
 		{
-			INDINumber number = Device == null ? null : Device.GetNumber(vector, element);
+			INDINumber number = Device?.GetNumber(vector, element);
 			return number == null ? 0 : number.value;
 		}
 
 		private double Limit(string vector, string element, Func<INDINumber, double> limit)
 		{
-			INDINumber number = Device == null ? null : Device.GetNumber(vector, element);
+			INDINumber number = Device?.GetNumber(vector, element);
 			return number == null ? 0 : limit(number);
 		}
 
 		private bool Switch(string vector, string element)
 		{
-			INDISwitch item = Device == null ? null : Device.GetSwitch(vector, element);
+			INDISwitch item = Device?.GetSwitch(vector, element);
 			return item != null && item.value;
 		}
 
 		private short Offset(string element)
 		{
-			INDIText text = Device == null ? null : Device.GetText("CCD_CFA", element);
+			INDIText text = Device?.GetText("CCD_CFA", element);
 			short value;
 			return text != null && short.TryParse(text.value, out value) ? value : (short)0;
 		}
@@ -232,7 +232,7 @@ namespace INDI
 		/// </summary>
 		private void SetNumber(string vector, string element, double value)
 		{
-			INumberVector numbers = Device == null ? null : Device.GetVector(vector) as INumberVector;
+			INumberVector numbers = Device?.GetVector(vector) as INumberVector;
 			if (numbers == null)
 			{
 				client.SendNewValues(Name, vector, "Number", new KeyValuePair<string, string>(element, IVector.Format(value)));
