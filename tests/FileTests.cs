@@ -30,13 +30,17 @@ namespace Tests
 				gzip.Write(fits, 0, fits.Length);
 			}
 			files.Add(packed);
-			CaptureSource source = Frames.Open(files);
+			CaptureSource source = Frames.Opened(files);
 			try
 			{
-				Assert.Equal("star0.fits", source.DisplayName());
-				Assert.Equal(3, source.frameTotal);
-				// The last frame read is the compressed one, with its star at (40, 30).
+				// The list opens on its first file, with its star at (20, 20).
+				Assert.Equal("star0.fits - Frame 1/3", source.preview.Text);
 				ushort[] shown = Frames.Shown(source);
+				Assert.Equal(shown.Max(), shown[(20 + 20 * 64) * 3]);
+				source.Running(true);
+				Frames.Replayed(source);
+				// The last frame read is the compressed one, with its star at (40, 30).
+				shown = Frames.Shown(source);
 				Assert.True(shown[(40 + 30 * 64) * 3] > shown[(20 + 20 * 64) * 3]);
 			}
 			finally

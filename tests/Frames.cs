@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Windows.Forms;
 using AstroFiles;
 using CameraCapture;
 
@@ -59,12 +60,33 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Builds a source as MainForm.AddTab does and waits until it has read all its frames.
+		/// Builds a source as MainForm.AddTab does, with its tab on a shown window, and waits until
+		/// it has shown its first frame.
 		/// </summary>
-		public static CaptureSource Open(object device)
+		public static CaptureSource Opened(object device)
 		{
 			StartTests.CompilePlugins();
 			CaptureSource source = new CaptureSource(device, 0);
+			// As in the program, the reader may read its first frame before the tab is on a window.
+			StartTests.Wait(() => source.FrameIndex() > 0 || !source.Running());
+			Form window = new Form();
+			TabControl tabs = new TabControl();
+			window.Controls.Add(tabs);
+			tabs.Controls.Add(source.preview);
+			window.Show();
+			source.preview.Disposed += (sender, e) => window.Dispose();
+			// Showing the first frame stops the source, which rewinds it.
+			Replayed(source);
+			return source;
+		}
+
+		/// <summary>
+		/// Opens a source and plays it until it has read all its frames.
+		/// </summary>
+		public static CaptureSource Open(object device)
+		{
+			CaptureSource source = Opened(device);
+			source.Running(true);
 			Replayed(source);
 			return source;
 		}

@@ -18,15 +18,13 @@ namespace Tests
 		[Fact]
 		public void ServerPublishesASourceToClients()
 		{
-			StartTests.CompilePlugins();
 			int port = Frames.FreePort();
 			MainForm.ServerAddress = "127.0.0.1:" + port;
-			CaptureSource source = new CaptureSource(Frames.StarFiles(Frames.Folder(), 2), 0);
+			CaptureSource source = Frames.Open(Frames.StarFiles(Frames.Folder(), 2));
 			INDIClient client = new INDIClient();
 			INDIClient quiet = new INDIClient();
 			try
 			{
-				Frames.Replayed(source);
 				MainForm.StartServer();
 				Assert.True(MainForm.IsServerRunning());
 				client.Connect("127.0.0.1", port);

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -31,7 +32,10 @@ namespace Tests
 		[Fact]
 		public void ExamplePluginProcessesEachSessionsFrames()
 		{
-			CaptureSource first = Frames.Open(Frames.StarFiles(Frames.Folder(), 1));
+			// A star on a dark sky, and one grey pixel that the stretch keeps below white.
+			ushort[] grey = Frames.Star(64, 48, 20, 20);
+			grey[0] = grey[1] = grey[2] = 20000;
+			CaptureSource first = Frames.Open(new Collection<string> { Frames.WriteFits(Path.Combine(Frames.Folder(), "grey.fits"), grey, 64, 48) });
 			CaptureSource second = Frames.Open(Frames.StarFiles(Frames.Folder(), 1));
 			try
 			{
@@ -42,9 +46,15 @@ namespace Tests
 				ushort[] frame = { 100, 200, 40000 };
 				// Disabled, the frame passes unchanged.
 				Assert.Equal(frame, first.RunPlugins(frame, this));
-				gain.Controls.OfType<CheckBox>().Single(box => box.Name == "enable").Checked = true;
+				CheckBox enable = gain.Controls.OfType<CheckBox>().Single(box => box.Name == "enable");
+				ushort[] shown = Frames.Shown(first);
+				enable.Checked = true;
 				Assert.Equal(new ushort[] { 200, 400, 65535 }, first.RunPlugins(frame, this));
 				Assert.Equal(new ushort[] { 100, 200, 40000 }, frame);
+				// Each press shows the frame again, as the box says.
+				Assert.NotEqual(shown, Frames.Shown(first));
+				enable.Checked = false;
+				Assert.Equal(shown, Frames.Shown(first));
 				// The other session's plug-in stays off.
 				Assert.Equal(frame, second.RunPlugins(frame, this));
 			}

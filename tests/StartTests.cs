@@ -147,6 +147,8 @@ namespace Tests
 				{
 					return true;
 				}
+				// Draws the frames that the readers hand to a preview on this thread.
+				Application.DoEvents();
 				Thread.Sleep(100);
 			}
 			return false;

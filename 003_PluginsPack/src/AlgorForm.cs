@@ -217,10 +217,6 @@ namespace PluginsPack
                 c.Text = "Enable";
                 c.Checked = enabled;
                 c.CheckedChanged += enabled_CheckedChanged;
-                c.CheckedChanged += (a, b) =>
-                {
-                    Util.update(c, Hash);
-                };
                 c.Location = new Point(5, location);
                 c.Size = new Size(80, 28);
                 tt.SetToolTip(c, tooltip);
@@ -273,6 +269,8 @@ namespace PluginsPack
             else
                 ((Collection<AlgorForm>)Util.PluginsEnabled[Hash]).Remove(this);
             update();
+            // The frame is processed again only once the new state is set.
+            Util.update(sender, Hash);
             ((CheckBox)sender).CheckedChanged += enabled_CheckedChanged;
         }
 

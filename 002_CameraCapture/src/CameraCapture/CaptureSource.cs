@@ -1344,7 +1344,7 @@ namespace CameraCapture
 			// it also starts the first exposure.
 			Running(true);
 			// The reader can run before preview exists. TryProcessFrame returns false while
-			// preview is null, and the file readers retry until it is set.
+			// preview is null or has no handle yet, and the file readers retry until it can draw.
 			if (readingThread != null)
 			{
 				reading = true;
@@ -1924,7 +1924,7 @@ namespace CameraCapture
 				if (rawFrame.Length > 1)
 				{
 					processedFrame = RunPlugins(Utils.StretchHisto(rawFrame), sender);
-					if (preview != null)
+					if (preview != null && preview.IsHandleCreated)
 					{
 						// Depending on overlay state, the bitmap is built before or after Refresh.
 						// Only when Refresh runs first does the preview show the aligned frame.
