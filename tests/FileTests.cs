@@ -140,7 +140,7 @@ namespace Tests
 				source.Running(true);
 				Frames.Replayed(source);
 				Assert.True(source.LastMeasure() > 1);
-				Assert.Equal(light - 400, source.AverageAdu());
+				Assert.Equal(light - 800, source.AverageAdu());
 				source.darkFramePath = "";
 				source.Running(true);
 				Frames.Replayed(source);

@@ -121,24 +121,24 @@ namespace AstroFiles
         /// </summary>
         private ushort[] GetRedLUT()
         {
-            var redLUT = new ushort[255];
-            for (var i = 0; i < 255; i++)
+            var redLUT = new ushort[256];
+            for (var i = 0; i < _image.Palette.Entries.Length; i++)
                 redLUT[i] = _image.Palette.Entries[i].R;
             return redLUT;
         }
 
         private ushort[] GetGreenLUT()
         {
-            var greenLUT = new ushort[255];
-            for (var i = 0; i < 255; i++)
+            var greenLUT = new ushort[256];
+            for (var i = 0; i < _image.Palette.Entries.Length; i++)
                 greenLUT[i] = _image.Palette.Entries[i].G;
             return greenLUT;
         }
 
         private ushort[] GetBlueLUT()
         {
-            var blueLUT = new ushort[255];
-            for (var i = 0; i < 255; i++)
+            var blueLUT = new ushort[256];
+            for (var i = 0; i < _image.Palette.Entries.Length; i++)
                 blueLUT[i] = _image.Palette.Entries[i].B;
             return blueLUT;
         }
@@ -177,9 +177,9 @@ namespace AstroFiles
                 _image.UnlockBits(data);
 
                 var pixelFormat = _image.PixelFormat;
-                // The byte offset of a pixel is x * BytesPerPixel + y * rowAdder, taken from the
-                // header's width and byte depth.
-                var rowAdder = width * Header.BytesPerPixel;
+                // The byte offset of a pixel is x * BytesPerPixel + y * rowAdder, where rowAdder is
+                // the bitmap's stride, since rows are padded to a multiple of four bytes.
+                var rowAdder = data.Stride;
                 for (var x = 0; x < width; x++)
                     for (var y = 0; y < height; y++)
                         switch (pixelFormat)
@@ -209,9 +209,9 @@ namespace AstroFiles
                                 {
                                     var current = x * 2 + y * rowAdder;
                                     var v = (ushort)((buffer[current + 1] << 8) + buffer[current + 0]);
-                                    pixels[x * 3 + 0, y] = (ushort)(v & 0xF8);
-                                    pixels[x * 3 + 1, y] = (ushort)(v & 0xFC00);
-                                    pixels[x * 3 + 2, y] = (ushort)(v & 0xF800);
+                                    pixels[x * 3 + 0, y] = (ushort)(v & 0x1F);
+                                    pixels[x * 3 + 1, y] = (ushort)((v >> 5) & 0x3F);
+                                    pixels[x * 3 + 2, y] = (ushort)(v >> 11);
                                 }
                                 break;
                             case PixelFormat.Format16bppRgb555:
@@ -219,9 +219,9 @@ namespace AstroFiles
                                 {
                                     var current = x * 2 + y * rowAdder;
                                     var v = (ushort)((buffer[current + 1] << 8) + buffer[current + 0]);
-                                    pixels[x * 3 + 0, y] = (ushort)(v & 0xF8);
-                                    pixels[x * 3 + 1, y] = (ushort)(v & 0xF800);
-                                    pixels[x * 3 + 2, y] = (ushort)(v & 0xF800);
+                                    pixels[x * 3 + 0, y] = (ushort)(v & 0x1F);
+                                    pixels[x * 3 + 1, y] = (ushort)((v >> 5) & 0x1F);
+                                    pixels[x * 3 + 2, y] = (ushort)((v >> 10) & 0x1F);
                                 }
                                 break;
                             case PixelFormat.Format24bppRgb:
@@ -303,7 +303,7 @@ namespace AstroFiles
                 _image.UnlockBits(data);
 
                 var pixelFormat = _image.PixelFormat;
-                var rowAdder = width * Header.BytesPerPixel;
+                var rowAdder = data.Stride;
                 for (var x = 0; x < width; x++)
                     for (var y = 0; y < height; y++)
                         switch (pixelFormat)
@@ -330,9 +330,9 @@ namespace AstroFiles
                                 {
                                     var current = x * 2 + y * rowAdder;
                                     var v = (ushort)((buffer[current + 1] << 8) + buffer[current + 0]);
-                                    pixels[x, y] = (ushort)((v & 0xF8) / 3);
-                                    pixels[x, y] += (ushort)((v & 0xFC00) / 3);
-                                    pixels[x, y] += (ushort)((v & 0xF800) / 3);
+                                    pixels[x, y] = (ushort)((v & 0x1F) / 3);
+                                    pixels[x, y] += (ushort)(((v >> 5) & 0x3F) / 3);
+                                    pixels[x, y] += (ushort)((v >> 11) / 3);
                                 }
                                 break;
                             case PixelFormat.Format16bppRgb555:
@@ -340,17 +340,17 @@ namespace AstroFiles
                                 {
                                     var current = x * 2 + y * rowAdder;
                                     var v = (ushort)((buffer[current + 1] << 8) + buffer[current + 0]);
-                                    pixels[x, y] = (ushort)((v & 0xF8) / 3);
-                                    pixels[x, y] += (ushort)((v & 0xF800) / 3);
-                                    pixels[x, y] += (ushort)((v & 0xF800) / 3);
+                                    pixels[x, y] = (ushort)((v & 0x1F) / 3);
+                                    pixels[x, y] += (ushort)(((v >> 5) & 0x1F) / 3);
+                                    pixels[x, y] += (ushort)(((v >> 10) & 0x1F) / 3);
                                 }
                                 break;
                             case PixelFormat.Format24bppRgb:
                                 {
                                     var current = x * 3 + y * rowAdder;
                                     pixels[x, y] = (ushort)(buffer[current++] / 3);
-                                    pixels[x, y] = (ushort)(buffer[current++] / 3);
-                                    pixels[x, y] = (ushort)(buffer[current] / 3);
+                                    pixels[x, y] += (ushort)(buffer[current++] / 3);
+                                    pixels[x, y] += (ushort)(buffer[current] / 3);
                                 }
                                 break;
                             case PixelFormat.Format32bppRgb:
@@ -358,8 +358,8 @@ namespace AstroFiles
                                 {
                                     var current = x * 4 + y * rowAdder;
                                     pixels[x, y] = (ushort)(buffer[current++] / 3);
-                                    pixels[x, y] = (ushort)(buffer[current++] / 3);
-                                    pixels[x, y] = (ushort)(buffer[current] / 3);
+                                    pixels[x, y] += (ushort)(buffer[current++] / 3);
+                                    pixels[x, y] += (ushort)(buffer[current] / 3);
                                 }
                                 break;
                             case PixelFormat.Format48bppRgb:
@@ -367,9 +367,9 @@ namespace AstroFiles
                                     var current = x * 6 + y * rowAdder;
                                     pixels[x, y] = (ushort)(((buffer[current + 1] << 8) + buffer[current + 0]) / 3);
                                     current += 2;
-                                    pixels[x, y] = (ushort)(((buffer[current + 1] << 8) + buffer[current + 0]) / 3);
+                                    pixels[x, y] += (ushort)(((buffer[current + 1] << 8) + buffer[current + 0]) / 3);
                                     current += 2;
-                                    pixels[x, y] = (ushort)(((buffer[current + 1] << 8) + buffer[current + 0]) / 3);
+                                    pixels[x, y] += (ushort)(((buffer[current + 1] << 8) + buffer[current + 0]) / 3);
                                 }
                                 break;
                             case PixelFormat.Format64bppArgb:
@@ -377,9 +377,9 @@ namespace AstroFiles
                                     var current = x * 8 + y * rowAdder;
                                     pixels[x, y] = (ushort)(((buffer[current + 1] << 8) + buffer[current + 0]) / 3);
                                     current += 2;
-                                    pixels[x, y] = (ushort)(((buffer[current + 1] << 8) + buffer[current + 0]) / 3);
+                                    pixels[x, y] += (ushort)(((buffer[current + 1] << 8) + buffer[current + 0]) / 3);
                                     current += 2;
-                                    pixels[x, y] = (ushort)(((buffer[current + 1] << 8) + buffer[current + 0]) / 3);
+                                    pixels[x, y] += (ushort)(((buffer[current + 1] << 8) + buffer[current + 0]) / 3);
                                 }
                                 break;
                         }
@@ -418,7 +418,7 @@ namespace AstroFiles
                 _image.UnlockBits(data);
 
                 var pixelFormat = _image.PixelFormat;
-                var rowAdder = width * Header.BytesPerPixel;
+                var rowAdder = data.Stride;
                 for (var x = 0; x < width; x++)
                     for (var y = 0; y < height; y++)
                         switch (pixelFormat)
@@ -444,9 +444,9 @@ namespace AstroFiles
                                 {
                                     var current = x * 2 + y * rowAdder;
                                     var v = (ushort)((buffer[current + 1] << 8) + buffer[current + 0]);
-                                    pixels[x * 3 + 0 + (y * width * 3)] = (ushort)(v & 0xF8);
-                                    pixels[x * 3 + 1 + (y * width * 3)] = (ushort)(v & 0xFC00);
-                                    pixels[x * 3 + 2 + (y * width * 3)] = (ushort)(v & 0xF800);
+                                    pixels[x * 3 + 0 + (y * width * 3)] = (ushort)(v & 0x1F);
+                                    pixels[x * 3 + 1 + (y * width * 3)] = (ushort)((v >> 5) & 0x3F);
+                                    pixels[x * 3 + 2 + (y * width * 3)] = (ushort)(v >> 11);
                                 }
                                 break;
                             case PixelFormat.Format16bppRgb555:
@@ -454,9 +454,9 @@ namespace AstroFiles
                                 {
                                     var current = x * 2 + y * rowAdder;
                                     var v = (ushort)((buffer[current + 1] << 8) + buffer[current + 0]);
-                                    pixels[x * 3 + 0 + (y * width * 3)] = (ushort)(v & 0xF8);
-                                    pixels[x * 3 + 1 + (y * width * 3)] = (ushort)(v & 0xF800);
-                                    pixels[x * 3 + 2 + (y * width * 3)] = (ushort)(v & 0xF800);
+                                    pixels[x * 3 + 0 + (y * width * 3)] = (ushort)(v & 0x1F);
+                                    pixels[x * 3 + 1 + (y * width * 3)] = (ushort)((v >> 5) & 0x1F);
+                                    pixels[x * 3 + 2 + (y * width * 3)] = (ushort)((v >> 10) & 0x1F);
                                 }
                                 break;
                             case PixelFormat.Format24bppRgb:
@@ -521,6 +521,8 @@ namespace AstroFiles
         /// </summary>
         public void WriteFrame(ushort[] pixels)
         {
+            // The old bitmap is released first, since it may hold the file it was read from.
+            _image.Dispose();
             _image = Utils.ReadRGBBitmap(pixels, Header.Width, Header.Height);
             _image.Save(_filename);
         }
@@ -581,15 +583,15 @@ namespace AstroFiles
         }
 
         /// <summary>
-        /// Copies the stream from its current position into memory and parses the header from the
-        /// start of that copy, so the stream should be at position 0 when this is called.
+        /// Copies the 178 header bytes from the stream's current position into memory and parses
+        /// them, so the stream should be at position 0 when this is called.
         /// </summary>
         public Header ReadHeader()
         {
             // Load header into a memory stream
-            Stream ms = new MemoryStream();
-            _stream.CopyTo(ms);
-            ms.Seek(0, SeekOrigin.Begin);
+            var bytes = new byte[HEADERLENGTH];
+            _stream.Read(bytes, 0, HEADERLENGTH);
+            Stream ms = new MemoryStream(bytes);
 
             using (var br = new BinaryReader(ms))
             {
@@ -600,8 +602,8 @@ namespace AstroFiles
                 Header.Width = br.ReadInt32();
                 Header.Height = br.ReadInt32();
                 Header.BitsPerPixel = br.ReadInt32();
-                // Integer division rounds down. 12 bits per pixel gives 1 byte, 16 bits gives 2.
-                Header.BytesPerPixel = Header.BitsPerPixel / 8;
+                // Rounded up to whole bytes. 8 bits per pixel gives 1 byte, 12 or 16 bits give 2.
+                Header.BytesPerPixel = (Header.BitsPerPixel + 7) / 8;
                 Header.FrameCount = br.ReadInt32();
                 Header.Observer = new String(br.ReadChars(40)).Trim();
                 Header.Instrument = new String(br.ReadChars(40)).Trim();
@@ -667,7 +669,7 @@ namespace AstroFiles
                         // Frame n starts at 178 + n * frameSize. For 4,147,200-byte frames, frame
                         // 2 starts at 8,294,578.
                         _stream.Seek(HEADERLENGTH, SeekOrigin.Begin);
-                        _stream.Seek(frameSize * n, SeekOrigin.Current);
+                        _stream.Seek((long)frameSize * n, SeekOrigin.Current);
                         _stream.Read(buffer, 0, frameSize);
                         retval = new int[Header.Width, Header.Height];
                         //convert to int
@@ -681,13 +683,13 @@ namespace AstroFiles
                                     {
                                         // When LittleEndian is 1, bytes are taken in ascending
                                         // order, so the first byte ends up most significant.
-                                        // Otherwise the last byte does. Every byte has its top bit
-                                        // flipped by ^ 0x80. With LittleEndian 1, bytes 0x12, 0x34
-                                        // give 0x92B4.
+                                        // Otherwise the last byte does. SER samples are unsigned,
+                                        // so no bit is flipped. With LittleEndian 1, bytes 0x12,
+                                        // 0x34 give 0x1234.
                                         for (var z = 0; z < Header.BytesPerPixel; z++)
                                         {
                                             temp <<= 8;
-                                            temp += buffer[(current * Header.BytesPerPixel) + z] ^ 0x80;
+                                            temp += buffer[(current * Header.BytesPerPixel) + z];
                                         }
                                     }
                                     else
@@ -695,7 +697,7 @@ namespace AstroFiles
                                         for (var z = Header.BytesPerPixel - 1; z >= 0; z--)
                                         {
                                             temp <<= 8;
-                                            temp += buffer[(current * Header.BytesPerPixel) + z] ^ 0x80;
+                                            temp += buffer[(current * Header.BytesPerPixel) + z];
                                         }
                                     }
                                     retval[x, y] = temp;
@@ -728,7 +730,7 @@ namespace AstroFiles
                     var buffer = new byte[frameSize];
                     {
                         _stream.Seek(HEADERLENGTH, SeekOrigin.Begin);
-                        _stream.Seek(frameSize * n, SeekOrigin.Current);
+                        _stream.Seek((long)frameSize * n, SeekOrigin.Current);
                         _stream.Read(buffer, 0, frameSize);
                         // checked makes a width whose tripled value overflows int throw, which the
                         // outer catch turns into null.
@@ -745,7 +747,7 @@ namespace AstroFiles
                                         for (var z = 0; z < Header.BytesPerPixel; z++)
                                         {
                                             temp <<= 8;
-                                            temp += buffer[(current * Header.BytesPerPixel) + z] ^ 0x80;
+                                            temp += buffer[(current * Header.BytesPerPixel) + z];
                                         }
                                     }
                                     else
@@ -753,7 +755,7 @@ namespace AstroFiles
                                         for (var z = Header.BytesPerPixel - 1; z >= 0; z--)
                                         {
                                             temp <<= 8;
-                                            temp += buffer[(current * Header.BytesPerPixel) + z] ^ 0x80;
+                                            temp += buffer[(current * Header.BytesPerPixel) + z];
                                         }
                                     }
                                     // The single grey value is repeated into all three channel
@@ -792,7 +794,7 @@ namespace AstroFiles
                     var buffer = new byte[frameSize];
                     {
                         _stream.Seek(HEADERLENGTH, SeekOrigin.Begin);
-                        _stream.Seek(frameSize * n, SeekOrigin.Current);
+                        _stream.Seek((long)frameSize * n, SeekOrigin.Current);
                         _stream.Read(buffer, 0, frameSize);
                         retval = new ushort[Header.Width * Header.Height];
                         //convert to int
@@ -808,7 +810,7 @@ namespace AstroFiles
                                     for (var z = 0; z < Header.BytesPerPixel; z++)
                                     {
                                         temp <<= 8;
-                                        temp += (ushort)(buffer[(x * Header.BytesPerPixel) + z] ^ 0x80);
+                                        temp += buffer[(x * Header.BytesPerPixel) + z];
                                     }
                                 }
                                 else
@@ -816,7 +818,7 @@ namespace AstroFiles
                                     for (var z = Header.BytesPerPixel - 1; z >= 0; z--)
                                     {
                                         temp <<= 8;
-                                        temp += (ushort)(buffer[(x * Header.BytesPerPixel) + z] ^ 0x80);
+                                        temp += buffer[(x * Header.BytesPerPixel) + z];
                                     }
                                 }
                                 retval[x] = temp;
@@ -837,8 +839,8 @@ namespace AstroFiles
         }
 
         /// <summary>
-        /// Decodes like ReadIntArray, but without the top-bit flip, since SER samples are unsigned,
-        /// and each value is written three times for an interleaved RGB layout.
+        /// Same decode as ReadIntArray, but each value is written three times for an interleaved
+        /// RGB layout.
         /// </summary>
         public ushort[] ReadIntRGBArray(int n = 0)
         {
@@ -852,7 +854,7 @@ namespace AstroFiles
                     var buffer = new byte[frameSize];
                     {
                         _stream.Seek(HEADERLENGTH, SeekOrigin.Begin);
-                        _stream.Seek(frameSize * n, SeekOrigin.Current);
+                        _stream.Seek((long)frameSize * n, SeekOrigin.Current);
                         _stream.Read(buffer, 0, frameSize);
                         // checked turns an overflowing width * height * 3 into an exception, which
                         // the outer catch returns as null.
@@ -955,7 +957,7 @@ namespace AstroFiles
             Buffer.BlockCopy(img, 0, buf, 0, buf.Length);
             // Frame n is written at 178 + n * frame bytes, overwriting whatever data already sits
             // there.
-            _stream.Seek(HEADERLENGTH + (buf.Length * n), SeekOrigin.Begin);
+            _stream.Seek(HEADERLENGTH + ((long)buf.Length * n), SeekOrigin.Begin);
             _stream.Write(buf, 0, buf.Length);
             _stream.Flush();
         }
@@ -1025,16 +1027,16 @@ namespace AstroFiles
             A[1] = Utils.getAngle(T[1].Center, T[0].Center, T[1].Center, T[2].Center);
             A[2] = Utils.getAngle(T[2].Center, T[0].Center, T[2].Center, T[1].Center);
 
-            // The comparisons are strict, so when the largest angle is shared by several vertices,
-            // the final branch makes p3 the reference star.
-            if (A[0] > Math.Max(A[1], A[2]))
+            // When the largest angle is shared by several vertices, the first of them in p1, p2,
+            // p3 order becomes the reference star.
+            if (A[0] >= Math.Max(A[1], A[2]))
             {
                 RefStar = p1;
                 Side1 = A[0];
                 Side2 = A[1];
                 Side3 = A[2];
             }
-            else if (A[1] > Math.Max(A[0], A[2]))
+            else if (A[1] >= Math.Max(A[0], A[2]))
             {
                 RefStar = p2;
                 Side1 = A[1];

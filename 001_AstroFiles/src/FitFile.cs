@@ -46,10 +46,12 @@ namespace AstroFiles
                 // GZipStream cannot seek, and reading seeks back to the start. The whole file is
                 // therefore decompressed into memory first. Closing the gzip stream also closes
                 // the source stream.
-                var decompressionStream = new GZipStream(s, CompressionMode.Decompress);
-                this.ioStream = new MemoryStream();
-                decompressionStream.CopyTo(this.ioStream);
-                decompressionStream.Close();
+                using (var decompressionStream = new GZipStream(s, CompressionMode.Decompress))
+                {
+                    this.ioStream = new MemoryStream();
+                    decompressionStream.CopyTo(this.ioStream);
+                    decompressionStream.Close();
+                }
             }
             else
                 this.ioStream = s;
@@ -88,8 +90,10 @@ namespace AstroFiles
             {
                 try
                 {
-                    // Header cards are fixed 80-byte ASCII records.
-                    ioStream.Read(buffer, 0, 80);
+                    // Header cards are fixed 80-byte ASCII records. A file that ends before its END
+                    // card ends the header there.
+                    if (ioStream.Read(buffer, 0, 80) < 80)
+                        break;
                     len += 80;
                     headerCard = Encoding.ASCII.GetString(buffer);
                     var idx = headerCard.IndexOf("=");
@@ -121,6 +125,7 @@ namespace AstroFiles
                         headerCard = headerCard.Substring(0, idx > 0 ? idx : headerCard.Length).Replace(" ", "");
                         if (headerCard == "END")
                             break;
+                        this.headerCardOffest = (len / 2880) * 2880 + 2880;
                         continue;
                     }
 
@@ -169,7 +174,7 @@ namespace AstroFiles
                     }
 
                     if (headerCard == "EXPTIME")
-                        if (double.TryParse(value, out d)) this.Header.ExpTime = d;
+                        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) this.Header.ExpTime = d;
 
                     if (headerCard == "XBAYROFF")
                         if (short.TryParse(value, out i))
@@ -208,23 +213,23 @@ namespace AstroFiles
 
                     else if (headerCard == "FOCALLEN")
                     {
-                        if (double.TryParse(value, out d)) this.Header.FocalLenght = d;
+                        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) this.Header.FocalLenght = d;
                     }
                     else if (headerCard == "APTDIA")
                     {
-                        if (double.TryParse(value, out d)) this.Header.Diameter = d;
+                        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) this.Header.Diameter = d;
                     }
                     else if (headerCard == "CCD-TEMP")
                     {
-                        if (double.TryParse(value, out d)) this.Header.Temperature = d;
+                        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) this.Header.Temperature = d;
                     }
                     else if (headerCard == "XPIXSZ")
                     {
-                        if (double.TryParse(value, out d)) this.Header.PixelSizeX = d;
+                        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) this.Header.PixelSizeX = d;
                     }
                     else if (headerCard == "YPIXSZ")
                     {
-                        if (double.TryParse(value, out d)) this.Header.PixelSizeY = d;
+                        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) this.Header.PixelSizeY = d;
                     }
                     else if (headerCard == "DATE-OBS")
                     {
@@ -239,9 +244,10 @@ namespace AstroFiles
                     // bytes.
                     Console.WriteLine(ex.Message);
                 }
-                // Recomputed after every field card from the bytes read so far, rounded to the
-                // next 2880-byte block. For example, 11 cards give len = 880, so the data starts
-                // at 0*2880 + 2880 = 2880. The END card breaks out before reaching this line.
+                // Recomputed after every field card, and above after every comment card, from the
+                // bytes read so far, rounded to the next 2880-byte block. For example, 11 cards
+                // give len = 880, so the data starts at 0*2880 + 2880 = 2880. The END card breaks
+                // out before reaching this line.
                 this.headerCardOffest = (len / 2880) * 2880 + 2880;
 
             }
@@ -339,7 +345,7 @@ namespace AstroFiles
                 return null;
             }
             // A copy is returned, so the caller owns its own array.
-            return (ushort[])array.Clone();
+            return array == null ? null : (ushort[])array.Clone();
         }
 
         public int[,] ReadIntMatrix(int n = 0)
@@ -386,7 +392,7 @@ namespace AstroFiles
             {
                 return null;
             }
-            return (int[,])array.Clone();
+            return array == null ? null : (int[,])array.Clone();
         }
 
         public ushort[] ReadIntArray(int n)
@@ -400,10 +406,6 @@ namespace AstroFiles
                 {
                     var buffer = new byte[numberOfBytes];
                     this.ioStream.Seek(this.headerCardOffest, SeekOrigin.Begin);
-                    // This seeks a further numberOfBytes past the start of the data. The bytes
-                    // read are therefore the block that follows the first n frames, not the first
-                    // frame itself.
-                    this.ioStream.Seek(numberOfBytes, SeekOrigin.Current);
                     this.ioStream.Read(buffer, 0, numberOfBytes);
                     array = new ushort[this.Header.Width * this.Header.Height];
                     for (var i = 0; i < this.Header.Width * this.Header.Height; i++)
@@ -430,7 +432,7 @@ namespace AstroFiles
             {
                 return null;
             }
-            return (ushort[])array.Clone();
+            return array == null ? null : (ushort[])array.Clone();
         }
 
         public Bitmap ReadBitmap(int n)
@@ -476,16 +478,16 @@ namespace AstroFiles
             header += String.Format("{0,-80}", "DATE-OBS = " +
                 String.Format("{0,20}", this.Header.DateUTC.ToString("s", CultureInfo.InvariantCulture)));
 
-            header += String.Format("{0,-80}", "EXPTIME = " + String.Format("{0,20}", this.Header.ExpTime));
+            header += String.Format("{0,-80}", "EXPTIME = " + String.Format(CultureInfo.InvariantCulture, "{0,20}", this.Header.ExpTime));
 
             header += String.Format("{0,-80}", "INSTRUME = " + String.Format("{0,20}", this.Header.Instrument));
             header += String.Format("{0,-80}", "OBSERVER = " + String.Format("{0,20}", this.Header.Observer));
             header += String.Format("{0,-80}", "TELESCOP = " + String.Format("{0,20}", this.Header.Telescope));
-            header += String.Format("{0,-80}", "FOCALLEN = " + String.Format("{0,20}", this.Header.FocalLenght));
-            header += String.Format("{0,-80}", "APTDIA = " + String.Format("{0,20}", this.Header.Diameter));
-            header += String.Format("{0,-80}", "CCD-TEMP = " + String.Format("{0,20}", this.Header.Temperature));
-            header += String.Format("{0,-80}", "XPIXSZ = " + String.Format("{0,20}", this.Header.PixelSizeX));
-            header += String.Format("{0,-80}", "YPIXSZ = " + String.Format("{0,20}", this.Header.PixelSizeY));
+            header += String.Format("{0,-80}", "FOCALLEN = " + String.Format(CultureInfo.InvariantCulture, "{0,20}", this.Header.FocalLenght));
+            header += String.Format("{0,-80}", "APTDIA = " + String.Format(CultureInfo.InvariantCulture, "{0,20}", this.Header.Diameter));
+            header += String.Format("{0,-80}", "CCD-TEMP = " + String.Format(CultureInfo.InvariantCulture, "{0,20}", this.Header.Temperature));
+            header += String.Format("{0,-80}", "XPIXSZ = " + String.Format(CultureInfo.InvariantCulture, "{0,20}", this.Header.PixelSizeX));
+            header += String.Format("{0,-80}", "YPIXSZ = " + String.Format(CultureInfo.InvariantCulture, "{0,20}", this.Header.PixelSizeY));
             header += String.Format("{0,-80}", "XBINNING = " + String.Format("{0,20}", this.Header.BinX));
             header += String.Format("{0,-80}", "YBINNING = " + String.Format("{0,20}", this.Header.BinY));
             header += String.Format("{0,-80}", "XORGSUBF = " + String.Format("{0,20}", this.Header.StartX));
@@ -515,12 +517,12 @@ namespace AstroFiles
             {
                 // Input is interleaved three samples per pixel and is written as three separate
                 // planes. Element i+2 goes to the first plane, which mirrors ReadIntRGBArray,
-                // where the first plane lands in slot i*3+2. Each value is halved, XORed with
-                // 0x8000 and byte-swapped. For example, 0x0200 becomes 0x0100, then 0x8100 after
+                // where the first plane lands in slot i*3+2. Each value is XORed with 0x8000 and
+                // byte-swapped, which the reader undoes. For example, 0x0200 becomes 0x8200 after
                 // the XOR, and is stored byte-swapped.
-                arr[(j) + 0] = Utils.ChangeEndianness((ushort)((p[i + 2] >> 1) ^ 0x8000));
-                arr[(j) + (w * h * 1)] = Utils.ChangeEndianness((ushort)((p[i + 1] >> 1) ^ 0x8000));
-                arr[(j) + (w * h * 2)] = Utils.ChangeEndianness((ushort)((p[i + 0] >> 1) ^ 0x8000));
+                arr[(j) + 0] = Utils.ChangeEndianness((ushort)(p[i + 2] ^ 0x8000));
+                arr[(j) + (w * h * 1)] = Utils.ChangeEndianness((ushort)(p[i + 1] ^ 0x8000));
+                arr[(j) + (w * h * 2)] = Utils.ChangeEndianness((ushort)(p[i + 0] ^ 0x8000));
                 j++;
             }
             var arr2 = new byte[size * 2];
@@ -528,6 +530,8 @@ namespace AstroFiles
             Buffer.BlockCopy(arr, 0, arr2, 0, arr2.Length);
             this.ioStream.Seek(this.headerCardOffest, SeekOrigin.Begin);
             this.ioStream.Write(arr2, 0, arr2.Length);
+            // Bytes of an older, larger file written over are cut off.
+            this.ioStream.SetLength(this.ioStream.Position);
             this.ioStream.Flush();
             return;
         }

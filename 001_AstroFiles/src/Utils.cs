@@ -167,8 +167,7 @@ namespace AstroFiles
                 Array.Sort(dists);
                 for (int i = 0; i < dists.Length; i++)
                 {
-                    dists[i] /= dists[0];
-                    list.Add(dists[i]);
+                    list.Add(dists[i] / dists[0]);
                 }
                 // The first sorted entry, the nearest neighbour, is dropped from the list.
                 if (list.Count > 0)
@@ -197,8 +196,8 @@ namespace AstroFiles
                 // from stars2 within the rounding precision.
                 for (int x1 = 0; x1 < trl1.Count; x1++)
                     for (int x2 = 0; x2 < trl2.Count; x2++)
-                        for (int y1 = x1; y1 < trl1[x1].Count; y1++)
-                            for (int y2 = x2; y2 < trl2[x2].Count; y2++)
+                        for (int y1 = 0; y1 < trl1[x1].Count; y1++)
+                            for (int y2 = 0; y2 < trl2[x2].Count; y2++)
                                 if (compareTriangles(trl1[x1][y1], trl2[x2][y2], decimalprecision))
                                     if (!result.Contains(trl1[x1][y1].RefStar))
                                         result.Add(trl1[x1][y1].RefStar);
@@ -445,10 +444,10 @@ namespace AstroFiles
         /// Rotates an image using an angle from a set of stars from reference image.
         /// </summary>
         /// <param name="pixels">Pixel values to rotate</param>
-        /// <param name="firstStar">First star from the reference image</param>
-        /// <param name="secondStar">Second star from the reference image</param>
-        /// <param name="referenceFirstStar">First star from the image to rotate</param>
-        /// <param name="referenceSecondStar">Second star from the image to rotate</param>
+        /// <param name="firstStar">First star from the image to rotate</param>
+        /// <param name="secondStar">Second star from the image to rotate</param>
+        /// <param name="referenceFirstStar">First star from the reference image</param>
+        /// <param name="referenceSecondStar">Second star from the reference image</param>
         /// <param name="width">Image width</param>
         /// <param name="height">Image heigth</param>
         /// <returns>A rotated image</returns>
@@ -475,8 +474,8 @@ namespace AstroFiles
                     {
                         int x = i % width;
                         int y = i / width;
-                        // The offset from the star in the image to rotate is turned by the angle
-                        // and then moved onto the reference star's position.
+                        // The output pixel's offset from the reference star is turned by the angle
+                        // and moved onto the star in the image to rotate, where its source lies.
                         DoubleSize newPoint = tilt(angle, new DoubleSize((x - referenceFirstStar.X), (y - referenceFirstStar.Y)));
                         int x2 = (int)(newPoint.Width + firstStar.X);
                         int y2 = (int)(newPoint.Height + firstStar.Y);
@@ -520,8 +519,8 @@ namespace AstroFiles
                         int y = i / width;
                         int x = i % width;
                         // Each output pixel reads from (x * factor, y * factor), truncated. With
-                        // factor 2, output x = 10 reads source x = 20, so the top-left part of the
-                        // image is enlarged to fill the frame.
+                        // factor 2, output x = 10 reads source x = 20, so the image shrinks toward
+                        // the top-left corner, undoing a frame that is magnified by that factor.
                         int y2 = (int)(y * factor);
                         int x2 = (int)(x * factor);
                         if (x2 >= 0 && x2 < width && y2 >= 0 && y2 < height)
@@ -655,7 +654,7 @@ namespace AstroFiles
                                      G = ((double)p[x * 3 + 3 + y * width * 3] + (double)p[x * 3 + y * width * 3 + width * 3]) / 2;
                                      B = p[x * 3 + 3 + y * width * 3 + width * 3];
                                  }
-                                 else if (x < width - 3)
+                                 else if (x < width - 1)
                                  {
                                      R = ((double)p[x * 3 - 3 + y * width * 3] + (double)p[x * 3 + 3 + y * width * 3]) / 2;
                                      G = ((double)p[x * 3 - 3 + y * width * 3] + (double)p[x * 3 + 3 + y * width * 3] + p[x * 3 + y * width * 3 + width * 3]) / 3;
@@ -845,7 +844,8 @@ namespace AstroFiles
             }
             // A clone is returned, so the caller gets a bitmap separate from the one that was
             // locked and written.
-            return (Bitmap)b.Clone();
+            using (b)
+                return (Bitmap)b.Clone();
         }
 
         /// <summary>
@@ -865,8 +865,9 @@ namespace AstroFiles
                 BitmapData bitmapData = b.LockBits(new Rectangle(0, 0, b.Width, b.Height),
                     ImageLockMode.ReadWrite, b.PixelFormat);
                 // One output byte is written for each input sample, in the same interleaved order,
-                // packed without any per-row padding.
-                byte[] rgbValues = new byte[w * h];
+                // each row starting at a multiple of the bitmap's stride.
+                int stride = bitmapData.Stride;
+                byte[] rgbValues = new byte[stride * h];
                 fixed (byte* pinnedRgbValues = rgbValues)
                     fixed (ushort* pinnedPixels = pixels)
                     {
@@ -876,7 +877,7 @@ namespace AstroFiles
                         // becomes 0xAB.
                         Parallel.For(0, w * h, x =>
                         {
-                            *(rgbValuesPointer + x) = (byte)(*(pPixels + x) >> 8);
+                            *(rgbValuesPointer + (x / w) * stride + x % w) = (byte)(*(pPixels + x) >> 8);
                         });
                     }
                 Marshal.Copy(rgbValues, 0, bitmapData.Scan0, rgbValues.Length);
@@ -886,7 +887,8 @@ namespace AstroFiles
             {
                 Console.WriteLine(error.Message + "\n" + error.StackTrace);
             }
-            return (Bitmap)b.Clone();
+            using (b)
+                return (Bitmap)b.Clone();
         }
 
         /// <summary>
