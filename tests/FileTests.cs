@@ -269,6 +269,26 @@ namespace Tests
 				Assert.Empty(form.Controls.OfType<CaptureToolBar>());
 				Assert.Empty(All(form).OfType<CapturePreviewTab>());
 				Assert.Null(MainForm.Driver.GetDevice(device));
+				// The control panel went with its tab, and its status timer with it.
+				System.Threading.Timer status = (System.Threading.Timer)typeof(CameraControlPanel).GetField("checkStatus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(tab.StatsPanel);
+				Assert.Throws<ObjectDisposedException>(() => status.Change(100, 0));
+			}
+		}
+
+		[Fact]
+		public void ATabWithoutASourceBuildsAndResizes()
+		{
+			StartTests.CompilePlugins();
+			using (Form window = new Form())
+			{
+				TabControl tabs = new TabControl { Dock = DockStyle.Fill };
+				window.Controls.Add(tabs);
+				CapturePreviewTab tab = new CapturePreviewTab("empty", 0);
+				tabs.Controls.Add(tab);
+				window.Show();
+				window.Size = new Size(640, 480);
+				Application.DoEvents();
+				Assert.Equal("Actions", tab.Controls.OfType<MenuStrip>().Single().Items[0].Text);
 			}
 		}
 

@@ -109,8 +109,9 @@ namespace PluginsPack
                 foreach (var t in types)
                 {
                     // Only direct subclasses qualify; a plugin derived from another plugin is
-                    // skipped.
+                    // skipped. A type that fails is reported and the others still load.
                     if (t.BaseType == typeof(AlgorForm))
+                    try
                     {
                         // Each plugin type needs a constructor taking the int hash.
                         AlgorForm a = (AlgorForm)Activator.CreateInstance(t, hash);
@@ -126,6 +127,10 @@ namespace PluginsPack
                         {
                             Util.ShowPlugin(parent, a);
                         });
+                    }
+                    catch (Exception x)
+                    {
+                        Console.WriteLine(x.Message);
                     }
                 }
 

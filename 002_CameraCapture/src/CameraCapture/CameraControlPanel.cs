@@ -29,12 +29,16 @@ namespace CameraCapture
         }
 
         /// <summary>
-        /// This hides Control.Dispose. The class lists IDisposable again, so a call through
-        /// IDisposable (for example a using block) reaches this method, while a call through a
-        /// Control reference reaches the base one.
+        /// Runs when the panel is disposed, directly or with the tab that holds it. The finalizer's
+        /// call, and a second one, only reach the base.
         /// </summary>
-        public new void Dispose()
+        protected override void Dispose(bool disposing)
         {
+            if (!disposing || IsDisposed)
+            {
+                base.Dispose(disposing);
+                return;
+            }
             // The driver event is unhooked first, so driver updates no longer call into a panel
             // that is being torn down.
             RALVILOR.MainForm.Driver.IsNewNumber -= OnNewNumber;
@@ -53,6 +57,7 @@ namespace CameraCapture
             }
             Controls.Clear();
             GC.Collect();
+            base.Dispose(disposing);
         }
 
         internal void BuildLayout()
@@ -98,14 +103,15 @@ namespace CameraCapture
             group.Controls.Add(exposureCombo);
             
             top += 26;
-            exposureGauge.Size = new Size(150, 23);
-            exposureGauge.Location = new Point(left, top);
+            // The gauge stands right of the Gain label, on the same row.
+            exposureGauge.Size = new Size(110, 23);
+            exposureGauge.Location = new Point(left + 40, top);
             exposureGauge.Text = "";
             exposureGauge.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(exposureGauge);
             
             label = new Label();
-            label.Size = new Size(70, 23);
+            label.Size = new Size(35, 23);
             label.Location = new Point(left, top);
             label.Text = "Gain";
             label.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
@@ -765,8 +771,15 @@ namespace CameraCapture
             }
 
             // The timer is one-shot and re-armed only after the work is done. Ticks therefore
-            // never overlap, and each starts about 100 ms after the last one finished.
-            checkStatus.Change(100, 0);
+            // never overlap, and each starts about 100 ms after the last one finished. A panel
+            // disposed during the tick has disposed the timer, which then stays stopped.
+            try
+            {
+                checkStatus.Change(100, 0);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         internal void OnLayoutTimer(object state)
@@ -1046,6 +1059,8 @@ namespace CameraCapture
             {
                 source.savePath = dialog.FileName;
                 source.Saving(true);
+                // A capture started again keeps one handler.
+                source.RemoveFrameReadyHandler(new EventHandler<SizeEventArgs>(OnCaptureProgress));
                 source.AddFrameReadyHandler(new EventHandler<SizeEventArgs>(OnCaptureProgress));
                 startexposureButton.Text = "Stop Capture";
             }

@@ -11,6 +11,7 @@ namespace CameraCapture
 	internal class CapturePreviewTab : TabPage
 	{
 		private Cursor crosshairCursor;
+		private int crosshairSize;
 		public AlignmentForm Overlay;
 		private Bitmap image;
 		public CameraControlPanel StatsPanel;
@@ -51,9 +52,15 @@ namespace CameraCapture
 					return Cursors.Default;
 				}
 				int size = (int)(Math.Min(preview.Image.Width, preview.Image.Height) * Overlay.searchRegion / 100d);
+				// The cursor built for this size is kept, so moving the mouse makes no new one.
+				if (crosshairCursor != null && crosshairSize == size)
+				{
+					return crosshairCursor;
+				}
 				try
 				{
 					int gap = size / 3;
+					crosshairSize = size;
 					size /= 2;
 					Bitmap bitmap = new Bitmap(size * 2 + 1, size * 2 + 1);
 					// Every pixel is cleared so that only the red marks are visible in the cursor.
@@ -74,6 +81,7 @@ namespace CameraCapture
 					pen.Dispose();
 					graphics.Dispose();
 					crosshairCursor = new Cursor(bitmap.GetHicon());
+					bitmap.Dispose();
 				}
 				catch (Exception ex)
 				{
@@ -115,7 +123,7 @@ namespace CameraCapture
 			actions.DropDownItems.Add("Save FIT file", IconResources.SaveIcon, OnSaveFitClick);
 			actions.DropDownItems.Add("Save Bitmap file", IconResources.SaveIcon, OnSaveBitmapClick);
 			actions.DropDownItems.Add("Save Picture file", IconResources.SaveIcon, OnSavePictureClick);
-			if (source.sourceKind == CameraStates.CaptureMode || source.sourceKind == CameraStates.SerVideo)
+			if (source != null && (source.sourceKind == CameraStates.CaptureMode || source.sourceKind == CameraStates.SerVideo))
 			{
 				actions.DropDownItems.Add(new ToolStripSeparator());
 				actions.DropDownItems.Add("Start processing", IconResources.PlayIcon, OnStartProcessingClick);
@@ -127,8 +135,11 @@ namespace CameraCapture
 			// Plugins supply their own top-level menus for this session. One of them is removed
 			// below, depending on the source kind.
 			menu.Items.AddRange((ToolStripItem[])PluginsPack.Util.GetMenuItems(this, sessionKey));
-			PluginsPack.Util.Update += source.HandleFrameTick;
-			if (source.sourceKind == CameraStates.Indi || source.sourceKind == CameraStates.Ascom)
+			if (source != null)
+			{
+				PluginsPack.Util.Update += source.HandleFrameTick;
+			}
+			if (source != null && (source.sourceKind == CameraStates.Indi || source.sourceKind == CameraStates.Ascom))
 			{
 				// The break is required because removing from menu.Items while a foreach is still
 				// running over it throws. Only the first "Process" item is removed.
@@ -164,9 +175,13 @@ namespace CameraCapture
 			scrollPanel.Controls.Add(preview);
 			scrollPanel.AutoScroll = true;
 			Controls.Add(scrollPanel);
-			Overlay = new AlignmentForm(source);
-			Overlay.Aligning = false;
-			Controls.Add(Overlay);
+			// The alignment overlay works on a source, so a tab without one has none.
+			if (source != null)
+			{
+				Overlay = new AlignmentForm(source);
+				Overlay.Aligning = false;
+				Controls.Add(Overlay);
+			}
 			positionLabel.BorderStyle = BorderStyle.FixedSingle;
 			positionLabel.Size = new Size(100, 18);
 			statusBar.Controls.Add(positionLabel);
@@ -181,12 +196,12 @@ namespace CameraCapture
 			snrLabel.BorderStyle = BorderStyle.FixedSingle;
 			snrLabel.Size = new Size(100, 18);
 			snrLabel.Location = new Point(130, 2);
-			snrLabel.Text = "S/N Ratio: " + source.LastMeasure().ToString("0.00");
+			snrLabel.Text = "S/N Ratio: " + (source != null ? source.LastMeasure() : 0).ToString("0.00");
 			statusBar.Controls.Add(snrLabel);
 			aduLabel.BorderStyle = BorderStyle.FixedSingle;
 			aduLabel.Size = new Size(120, 18);
 			aduLabel.Location = new Point(235, 2);
-			aduLabel.Text = "Average ADU: " + source.AverageAdu().ToString();
+			aduLabel.Text = "Average ADU: " + (source != null ? source.AverageAdu() : 0).ToString();
 			statusBar.Controls.Add(aduLabel);
 			pixelLabel.BorderStyle = BorderStyle.FixedSingle;
 			pixelLabel.Size = new Size(180, 18);
@@ -198,9 +213,15 @@ namespace CameraCapture
 		public void SetImage(Bitmap bitmap)
 		{
 			// The bitmap is copied, so the caller may dispose or reuse its bitmap after this call. The
-			// copy has 32 bits per pixel, since libgdiplus paints 24-bit bitmaps blank.
+			// copy has 32 bits per pixel, since libgdiplus paints 24-bit bitmaps blank. The copy it
+			// replaces is released once the new one is drawn.
+			Bitmap previous = image;
 			image = new Bitmap(bitmap);
 			RefreshImage();
+			if (previous != null)
+			{
+				previous.Dispose();
+			}
 		}
 
 		internal void RefreshImage()
@@ -395,8 +416,13 @@ namespace CameraCapture
 		private void DrawImage()
 		{
 			// Markers are drawn on a copy, so image keeps the unmarked pixels used by the ADU
-			// readout.
+			// readout. The copy shown before is released.
+			Image shown = preview.Image;
 			preview.Image = (Bitmap)image.Clone();
+			if (shown != null)
+			{
+				shown.Dispose();
+			}
 			int size = (int)(Math.Min(preview.Image.Width, preview.Image.Height) * Overlay.searchRegion / 100d);
 			Graphics graphics = Graphics.FromImage(preview.Image);
 			Pen pen = new Pen(Color.Orange);
@@ -412,7 +438,10 @@ namespace CameraCapture
 			}
 			if (selecting)
 			{
-				graphics.DrawRectangle(new Pen(Color.Yellow, 1f), selectionStartX, selectionStartY, selectionWidth, selectionHeight);
+				using (Pen selectionPen = new Pen(Color.Yellow, 1f))
+				{
+					graphics.DrawRectangle(selectionPen, selectionStartX, selectionStartY, selectionWidth, selectionHeight);
+				}
 			}
 			pen.Dispose();
 			graphics.Dispose();
@@ -436,8 +465,12 @@ namespace CameraCapture
 		{
 			// When hidden, the stats panel is pushed below the client area. The scroll panel then
 			// reaches the status bar.
-			StatsPanel.Top = controlsHidden ? ClientSize.Height : statusBar.Top - StatsPanel.Height;
-			scrollPanel.Size = new Size(ClientSize.Width, Math.Min(StatsPanel.Top, statusBar.Top) - menu.Height);
+			// A tab without a source has no stats panel, and the scroll panel reaches the status bar.
+			if (StatsPanel != null)
+			{
+				StatsPanel.Top = controlsHidden ? ClientSize.Height : statusBar.Top - StatsPanel.Height;
+			}
+			scrollPanel.Size = new Size(ClientSize.Width, Math.Min(StatsPanel != null ? StatsPanel.Top : statusBar.Top, statusBar.Top) - menu.Height);
 			scrollPanel.Location = new Point(0, menu.Height);
 			// The label stays at least 5 px right of the ADU label, even if that pushes it past
 			// 300 px from the status bar's right edge.

@@ -1390,6 +1390,7 @@ namespace CameraCapture
 				break;
 			}
 			Util.Dispose(sessionKey);
+			Util.Update -= HandleFrameTick;
 			// Driver events are unhooked before the device is removed, so a late property change
 			// does not reach a disposed source.
 			MainForm.Driver.IsNewNumber -= HandleNewNumber;
@@ -1778,9 +1779,9 @@ namespace CameraCapture
 								rawFrame = ((BayerMode() < 4) ? Utils.DeBayer(rawFrame, (BayerType)(BayerMode() + 8), Width(), Height()) : rawFrame);
 								SaveFrame(rawFrame);
 								PublishFitsBlob(rawFrame);
-								TryProcessFrame(this);
 								int num = FrameIndex();
 								FrameIndex(num + 1);
+								TryProcessFrame(this);
 								ExposureTime(ExposureTime());
 								lastExposureTime = ExposureTime();
 							}

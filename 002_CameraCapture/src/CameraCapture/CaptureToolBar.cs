@@ -129,6 +129,8 @@ namespace CameraCapture
 			{
 				source.savePath = dialog.FileName;
 				source.Saving(true);
+				// A capture started again keeps one handler.
+				source.RemoveFrameReadyHandler(new EventHandler<SizeEventArgs>(OnFrameCaptured));
 				source.AddFrameReadyHandler(new EventHandler<SizeEventArgs>(OnFrameCaptured));
 				captureButton.Text = "Stop Capture";
 				return;

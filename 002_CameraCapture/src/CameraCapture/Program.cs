@@ -84,18 +84,17 @@ namespace CameraCapture
 				// target folder.
 				foreach (string directory in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))
 				{
-					// Target paths come from string Replace, which substitutes every occurrence of
-					// sourcePath in the path.
-					if (!Directory.Exists(directory.Replace(sourcePath, targetPath)))
+					// Target paths put targetPath in place of the leading sourcePath only.
+					if (!Directory.Exists(targetPath + directory.Substring(sourcePath.Length)))
 					{
-						Directory.CreateDirectory(directory.Replace(sourcePath, targetPath));
+						Directory.CreateDirectory(targetPath + directory.Substring(sourcePath.Length));
 					}
 				}
 				foreach (string file in Directory.GetFiles(sourcePath, "*.*", SearchOption.AllDirectories))
 				{
-					if (!File.Exists(file.Replace(sourcePath, targetPath)) || overwrite)
+					if (!File.Exists(targetPath + file.Substring(sourcePath.Length)) || overwrite)
 					{
-						File.Copy(file, file.Replace(sourcePath, targetPath), true);
+						File.Copy(file, targetPath + file.Substring(sourcePath.Length), true);
 					}
 				}
 			}
