@@ -37,8 +37,11 @@ namespace Tests
 				Assert.Equal("star0.fits - Frame 1/3", source.preview.Text);
 				ushort[] shown = Frames.Shown(source);
 				Assert.Equal(shown.Max(), shown[(20 + 20 * 64) * 3]);
+				Image first = ((PictureBox)typeof(CapturePreviewTab).GetField("preview", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(source.preview)).Image;
 				source.Running(true);
 				Frames.Replayed(source);
+				// Each new frame releases the picture shown before it.
+				Assert.Throws<ArgumentException>(() => first.Width);
 				// The last frame read is the compressed one, with its star at (40, 30).
 				shown = Frames.Shown(source);
 				Assert.True(shown[(40 + 30 * 64) * 3] > shown[(20 + 20 * 64) * 3]);
