@@ -144,7 +144,8 @@ namespace Tests
 				using (SerFile ser = new SerFile(path))
 				{
 					ser.ReadHeader();
-					Assert.Equal(new ushort[] { 300, 40000 }, new[] { ser.ReadIntArray(1100)[0], ser.ReadIntArray(1100)[500 + 500 * 1024] });
+					ushort[] late = ser.ReadIntArray(1100);
+					Assert.Equal(new ushort[] { 300, 40000 }, new[] { late[0], late[500 + 500 * 1024] });
 					Assert.Equal(40000, ser.ReadIntMatrix(1100)[500, 500]);
 					Assert.Equal(0, ser.ReadIntArray(0)[0]);
 				}
