@@ -216,7 +216,7 @@ namespace CameraCapture
             startexposureButton.Name = source.DisplayName();
             startexposureButton.FlatStyle = FlatStyle.Flat;
             startexposureButton.Click += OnCaptureClick;
-            source.AddFrameReadyHandler(new EventHandler<EventArgs>(OnDeviceChanged));
+            source.AddRunningChangedHandler(new EventHandler<EventArgs>(OnDeviceChanged));
             startexposureButton.Size = new Size(150, 23);
             startexposureButton.Location = new Point(left, top);
             startexposureButton.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;

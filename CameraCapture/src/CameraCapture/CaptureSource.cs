@@ -4,6 +4,7 @@ using RALVILOR;
 using INDI;
 using PluginsPack;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
 using System.IO;
@@ -152,11 +153,11 @@ namespace CameraCapture
 
 		public static double defaultStretch = 2.0;
 
-		private EventHandler<SizeEventArgs> frameReady;
+		private event EventHandler<SizeEventArgs> frameReady;
 
-		private EventHandler<EventArgs> runningChanged;
+		private event EventHandler<EventArgs> runningChanged;
 
-		private EventHandler<EventArgs> savingChanged;
+		private event EventHandler<EventArgs> savingChanged;
 
 		private double lastMeasure;
 
@@ -164,87 +165,37 @@ namespace CameraCapture
 
 		public void AddFrameReadyHandler(EventHandler<SizeEventArgs> handler)
 		{
-			// Lock-free subscribe: the swap is retried until it succeeds against the delegate just
-			// read, so a concurrent add or remove is never lost. The other add and remove methods
-			// follow the same pattern.
-			EventHandler<SizeEventArgs> eventHandler = this.frameReady;
-			EventHandler<SizeEventArgs> eventHandler2;
-			do
-			{
-				eventHandler2 = eventHandler;
-				EventHandler<SizeEventArgs> value2 = (EventHandler<SizeEventArgs>)Delegate.Combine(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange<EventHandler<SizeEventArgs>>(ref this.frameReady, value2, eventHandler2);
-			}
-			while (eventHandler != eventHandler2);
+			// The events are field-like, so adding and removing a handler is lock-free and a
+			// concurrent add or remove is never lost. The other add and remove methods do the same.
+			frameReady += handler;
 		}
 
 		public void RemoveFrameReadyHandler(EventHandler<SizeEventArgs> handler)
 		{
-			EventHandler<SizeEventArgs> eventHandler = this.frameReady;
-			EventHandler<SizeEventArgs> eventHandler2;
-			do
-			{
-				eventHandler2 = eventHandler;
-				EventHandler<SizeEventArgs> value2 = (EventHandler<SizeEventArgs>)Delegate.Remove(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange<EventHandler<SizeEventArgs>>(ref this.frameReady, value2, eventHandler2);
-			}
-			while (eventHandler != eventHandler2);
+			frameReady -= handler;
 		}
 
 		/// <summary>
-		/// This overload and its remove counterpart subscribe to runningChanged, which
-		/// Running(bool) raises.
+		/// Subscribes to runningChanged, which Running(bool) raises.
 		/// </summary>
-		public void AddFrameReadyHandler(EventHandler<EventArgs> handler)
+		public void AddRunningChangedHandler(EventHandler<EventArgs> handler)
 		{
-			EventHandler<EventArgs> eventHandler = this.runningChanged;
-			EventHandler<EventArgs> eventHandler2;
-			do
-			{
-				eventHandler2 = eventHandler;
-				EventHandler<EventArgs> value2 = (EventHandler<EventArgs>)Delegate.Combine(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange<EventHandler<EventArgs>>(ref this.runningChanged, value2, eventHandler2);
-			}
-			while (eventHandler != eventHandler2);
+			runningChanged += handler;
 		}
 
-		public void RemoveFrameReadyHandler(EventHandler<EventArgs> handler)
+		public void RemoveRunningChangedHandler(EventHandler<EventArgs> handler)
 		{
-			EventHandler<EventArgs> eventHandler = this.runningChanged;
-			EventHandler<EventArgs> eventHandler2;
-			do
-			{
-				eventHandler2 = eventHandler;
-				EventHandler<EventArgs> value2 = (EventHandler<EventArgs>)Delegate.Remove(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange<EventHandler<EventArgs>>(ref this.runningChanged, value2, eventHandler2);
-			}
-			while (eventHandler != eventHandler2);
+			runningChanged -= handler;
 		}
 
 		public void AddSavingChangedHandler(EventHandler<EventArgs> handler)
 		{
-			EventHandler<EventArgs> eventHandler = this.savingChanged;
-			EventHandler<EventArgs> eventHandler2;
-			do
-			{
-				eventHandler2 = eventHandler;
-				EventHandler<EventArgs> value2 = (EventHandler<EventArgs>)Delegate.Combine(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange<EventHandler<EventArgs>>(ref this.savingChanged, value2, eventHandler2);
-			}
-			while (eventHandler != eventHandler2);
+			savingChanged += handler;
 		}
 
 		public void RemoveSavingChangedHandler(EventHandler<EventArgs> handler)
 		{
-			EventHandler<EventArgs> eventHandler = this.savingChanged;
-			EventHandler<EventArgs> eventHandler2;
-			do
-			{
-				eventHandler2 = eventHandler;
-				EventHandler<EventArgs> value2 = (EventHandler<EventArgs>)Delegate.Remove(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange<EventHandler<EventArgs>>(ref this.savingChanged, value2, eventHandler2);
-			}
-			while (eventHandler != eventHandler2);
+			savingChanged -= handler;
 		}
 
 		public bool Saving()
@@ -1264,12 +1215,12 @@ namespace CameraCapture
 			// Dispatch is on the runtime type name. A generic Collection<string> reports
 			// "Collection`1", hence the prefix test, and an ASCOM DriverAccess Camera reports
 			// "Camera".
-			string text = device.GetType().Name.ToLower();
-			if (text.StartsWith("collection"))
+			string typeName = device.GetType().Name.ToLower();
+			if (typeName.StartsWith("collection"))
 			{
-				text = "collection";
+				typeName = "collection";
 			}
-			switch (text)
+			switch (typeName)
 			{
 			case "camera":
 				sourceKind = CameraStates.Ascom;
@@ -1407,52 +1358,52 @@ namespace CameraCapture
 			// These values are a snapshot taken at registration. The setters keep them current
 			// through SetNumber afterwards. Names follow the INDI standard CCD property
 			// vocabulary.
-			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_EXPOSURE", "Exposure", "Main Control", "rw", "", new System.Collections.Generic.List<INDINumber>
+			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_EXPOSURE", "Exposure", "Main Control", "rw", "", new List<INDINumber>
 			{
 				new INDINumber("CCD_EXPOSURE_VALUE", "Duration (s)", "%5.2f", MinExposure(), MaxExposure(), ExposureStep(), ExposureTime())
 			}));
-			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_GAIN", "Gain", "Main Control", "rw", "", new System.Collections.Generic.List<INDINumber>
+			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_GAIN", "Gain", "Main Control", "rw", "", new List<INDINumber>
 			{
-				new INDINumber("CCD_GAIN_VALUE", "Gain", "%3.0f", GainMin(), (double)GainMax(), 1.0, Gain())
+				new INDINumber("CCD_GAIN_VALUE", "Gain", "%3.0f", GainMin(), GainMax(), 1.0, Gain())
 			}));
-			driver.GetDevice(indiDeviceId).AddSwitchVector(new ISwitchVector(indiDeviceId, "CCD_ABORT_EXPOSURE", "Expose Abort", "Main Control", "rw", "AtMostOne", new System.Collections.Generic.List<INDISwitch>
+			driver.GetDevice(indiDeviceId).AddSwitchVector(new ISwitchVector(indiDeviceId, "CCD_ABORT_EXPOSURE", "Expose Abort", "Main Control", "rw", "AtMostOne", new List<INDISwitch>
 			{
 				new INDISwitch("ABORT", "Abort", false)
 			}));
-			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_TEMPERATURE", "Temperature", "Main Control", "rw", "", new System.Collections.Generic.List<INDINumber>
+			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_TEMPERATURE", "Temperature", "Main Control", "rw", "", new List<INDINumber>
 			{
 				new INDINumber("CCD_TEMPERATURE_VALUE", "Temperature (C)", "%5.2f", -50.0, 50.0, 0.1, Temperature())
 			}));
-			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_FRAME", "Frame", "Image Settings", "rw", "", new System.Collections.Generic.List<INDINumber>
+			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_FRAME", "Frame", "Image Settings", "rw", "", new List<INDINumber>
 			{
 				new INDINumber("X", "Left", "%4.0f", 0.0, 16000.0, 1.0, StartX()),
 				new INDINumber("Y", "Top", "%4.0f", 0.0, 16000.0, 1.0, StartY()),
 				new INDINumber("WIDTH", "Width", "%4.0f", 0.0, 16000.0, 1.0, Width()),
 				new INDINumber("HEIGHT", "Height", "%4.0f", 0.0, 16000.0, 1.0, Height())
 			}));
-			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_BINNING", "Binning", "Image Settings", "rw", "", new System.Collections.Generic.List<INDINumber>
+			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_BINNING", "Binning", "Image Settings", "rw", "", new List<INDINumber>
 			{
 				new INDINumber("HOR_BIN", "X", "%2.0f", 1.0, 4.0, 1.0, BinX()),
 				new INDINumber("VER_BIN", "Y", "%2.0f", 1.0, 4.0, 1.0, BinY())
 			}));
-			driver.GetDevice(indiDeviceId).AddSwitchVector(new ISwitchVector(indiDeviceId, "CCD_COMPRESSION", "Image", "Image Settings", "rw", "OneOfMany", new System.Collections.Generic.List<INDISwitch>
+			driver.GetDevice(indiDeviceId).AddSwitchVector(new ISwitchVector(indiDeviceId, "CCD_COMPRESSION", "Image", "Image Settings", "rw", "OneOfMany", new List<INDISwitch>
 			{
 				new INDISwitch("CCD_COMPRESS", "Compress", false),
 				new INDISwitch("CCD_RAW", "Raw", true)
 			}));
-			driver.GetDevice(indiDeviceId).AddSwitchVector(new ISwitchVector(indiDeviceId, "RALVILOR_STREAMING", "Streaming", "Main Control", "rw", "OneOfMany", new System.Collections.Generic.List<INDISwitch>
+			driver.GetDevice(indiDeviceId).AddSwitchVector(new ISwitchVector(indiDeviceId, "RALVILOR_STREAMING", "Streaming", "Main Control", "rw", "OneOfMany", new List<INDISwitch>
 			{
 				new INDISwitch("RALVILOR_STREAMING_ON", "On", false),
 				new INDISwitch("RALVILOR_STREAMING_OFF", "Off", true)
 			}));
-			driver.GetDevice(indiDeviceId).AddSwitchVector(new ISwitchVector(indiDeviceId, "CCD_FRAME_TYPE", "Frame Type", "Image Settings", "rw", "OneOfMany", new System.Collections.Generic.List<INDISwitch>
+			driver.GetDevice(indiDeviceId).AddSwitchVector(new ISwitchVector(indiDeviceId, "CCD_FRAME_TYPE", "Frame Type", "Image Settings", "rw", "OneOfMany", new List<INDISwitch>
 			{
 				new INDISwitch("FRAME_LIGHT", "Light", true),
 				new INDISwitch("FRAME_BIAS", "Bias", false),
 				new INDISwitch("FRAME_DARK", "Dark", false),
 				new INDISwitch("FRAME_FLAT", "Flat", false)
 			}));
-			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_INFO", "CCD Information", "Image Info", "ro", "", new System.Collections.Generic.List<INDINumber>
+			driver.GetDevice(indiDeviceId).AddNumberVector(new INumberVector(indiDeviceId, "CCD_INFO", "CCD Information", "Image Info", "ro", "", new List<INDINumber>
 			{
 				new INDINumber("CCD_MAX_X", "Resolution x", "%4.0f", 1.0, 16000.0, 0.0, FullWidth()),
 				new INDINumber("CCD_MAX_Y", "Resolution y", "%4.0f", 1.0, 16000.0, 0.0, FullHeight()),
@@ -1461,14 +1412,14 @@ namespace CameraCapture
 				new INDINumber("CCD_PIXEL_SIZE_Y", "Pixel size Y", "%5.2f", 1.0, 40.0, 0.0, PixelSizeY()),
 				new INDINumber("CCD_BITSPERPIXEL", "Bits per pixel", "%3.0f", 8.0, 64.0, 0.0, 32.0)
 			}));
-			driver.GetDevice(indiDeviceId).AddTextVector(new ITextVector(indiDeviceId, "CCD_CFA", "Bayer Info", "Image Info", "ro", "", new System.Collections.Generic.List<INDIText>
+			driver.GetDevice(indiDeviceId).AddTextVector(new ITextVector(indiDeviceId, "CCD_CFA", "Bayer Info", "Image Info", "ro", "", new List<INDIText>
 			{
 				new INDIText("CFA_OFFSET_X", "X Offset", BayerOffsetX().ToString()),
 				new INDIText("CFA_OFFSET_Y", "Y Offset", BayerOffsetY().ToString()),
 				new INDIText("CFA_TYPE", "Filter", "")
 			}));
 			// A one-byte placeholder until PublishFitsBlob sends the first frame.
-			driver.GetDevice(indiDeviceId).AddBlobVector(new IBlobVector(indiDeviceId, "CCD", "Image Data", "Image Streams", "ro", "", new System.Collections.Generic.List<INDIBlob>
+			driver.GetDevice(indiDeviceId).AddBlobVector(new IBlobVector(indiDeviceId, "CCD", "Image Data", "Image Streams", "ro", "", new List<INDIBlob>
 			{
 				new INDIBlob("CCD1", indiDeviceId + " image data", ".fits", new byte[1], 1)
 			}));
@@ -1479,39 +1430,38 @@ namespace CameraCapture
 
 		internal void HandleNewSwitch(object sender, IsNewSwitchEventArgs e)
 		{
-			INDIClient iNDIClient = (INDIClient)sender;
-			string name = indiDeviceId;
+			INDIClient client = (INDIClient)sender;
 			if (e.Vector.Name == "RALVILOR_STREAMING")
 			{
-				Saving(iNDIClient.GetDevice(name).GetSwitch("RALVILOR_STREAMING", "RALVILOR_STREAMING_ON").value);
+				Saving(client.GetDevice(indiDeviceId).GetSwitch("RALVILOR_STREAMING", "RALVILOR_STREAMING_ON").value);
 			}
 		}
 
 		internal void HandleNewNumber(object sender, IsNewNumberEventArgs e)
 		{
-			INDIClient iNDIClient = (INDIClient)sender;
+			INDIClient client = (INDIClient)sender;
 			// Reads the client's new values back through a camera view of this source's own
 			// published device.
-			INDICamera iNDICamera = new INDICamera(indiDeviceId, iNDIClient);
+			INDICamera camera = new INDICamera(indiDeviceId, client);
 			if (e.Vector.Name == "CCD_EXPOSURE")
 			{
-				ExposureTime(iNDICamera.ExposureTime);
+				ExposureTime(camera.ExposureTime);
 			}
 			if (e.Vector.Name == "CCD_BINNING")
 			{
-				BinX(iNDICamera.BinX);
-				BinY(iNDICamera.BinY);
+				BinX(camera.BinX);
+				BinY(camera.BinY);
 			}
 			if (e.Vector.Name == "CCD_FRAME")
 			{
-				StartX(iNDICamera.StartX);
-				StartY(iNDICamera.StartY);
-				Width(iNDICamera.Width);
-				Height(iNDICamera.Height);
+				StartX(camera.StartX);
+				StartY(camera.StartY);
+				Width(camera.Width);
+				Height(camera.Height);
 			}
 			if (e.Vector.Name == "CCD_TEMPERATURE")
 			{
-				Temperature(iNDICamera.CCDTemperature);
+				Temperature(camera.CCDTemperature);
 			}
 		}
 
@@ -1534,7 +1484,7 @@ namespace CameraCapture
 					header.Instrument = instrument;
 					header.BitsPerPixel = 16;
 					header.BytesPerPixel = 2;
-					header.MaxADU = 2147483647.0;
+					header.MaxADU = int.MaxValue;
 					header.Observer = observer;
 					header.PixelSizeX = PixelSizeX();
 					header.PixelSizeY = PixelSizeY();
@@ -1598,8 +1548,7 @@ namespace CameraCapture
 						}
 						SaveFrame(rawFrame);
 						PublishFitsBlob(rawFrame);
-						int num = FrameIndex();
-						FrameIndex(num + 1);
+						FrameIndex(FrameIndex() + 1);
 						TryProcessFrame(this);
 					}
 				}
@@ -1638,8 +1587,7 @@ namespace CameraCapture
 						}
 						SaveFrame(rawFrame);
 						PublishFitsBlob(rawFrame);
-						int num = FrameIndex();
-						FrameIndex(num + 1);
+						FrameIndex(FrameIndex() + 1);
 						// Blocks until the frame has been shown, so playback skips no frame.
 						while (!TryProcessFrame(this))
 						{
@@ -1779,8 +1727,7 @@ namespace CameraCapture
 								rawFrame = ((BayerMode() < 4) ? Utils.DeBayer(rawFrame, (BayerType)(BayerMode() + 8), Width(), Height()) : rawFrame);
 								SaveFrame(rawFrame);
 								PublishFitsBlob(rawFrame);
-								int num = FrameIndex();
-								FrameIndex(num + 1);
+								FrameIndex(FrameIndex() + 1);
 								TryProcessFrame(this);
 								ExposureTime(ExposureTime());
 								lastExposureTime = ExposureTime();
@@ -1803,21 +1750,21 @@ namespace CameraCapture
 
 		internal ushort[] ConvertToRgb(int[,] pixels)
 		{
-			int num = pixels.GetLength(0);
-			int num2 = pixels.GetLength(1);
-			ushort[] array = new ushort[num * 3 * num2];
+			int imageWidth = pixels.GetLength(0);
+			int imageHeight = pixels.GetLength(1);
+			ushort[] array = new ushort[imageWidth * 3 * imageHeight];
 			try
 			{
 				// Each pixel is copied into all three channels, row by row. For a 4 x 2 image,
 				// pixel (1, 1) lands at 1*3 + 1*4*3 = 15 and fills indices 15, 16 and 17. Values
 				// are cast to ushort, so only 0..65535 survives unchanged.
-				Parallel.For(0, num * num2, ind =>
+				Parallel.For(0, imageWidth * imageHeight, index =>
 				{
-					int x = ind % num;
-					int y = ind / num;
-					array[x * 3 + 0 + y * num * 3] = (ushort)pixels[x, y];
-					array[x * 3 + 1 + y * num * 3] = (ushort)pixels[x, y];
-					array[x * 3 + 2 + y * num * 3] = (ushort)pixels[x, y];
+					int x = index % imageWidth;
+					int y = index / imageWidth;
+					array[x * 3 + 0 + y * imageWidth * 3] = (ushort)pixels[x, y];
+					array[x * 3 + 1 + y * imageWidth * 3] = (ushort)pixels[x, y];
+					array[x * 3 + 2 + y * imageWidth * 3] = (ushort)pixels[x, y];
 				});
 			}
 			catch (Exception ex)
@@ -1839,20 +1786,20 @@ namespace CameraCapture
 					using (FitFile fitFile = new FitFile(darkFramePath))
 					{
 						fitFile.ReadHeader();
-						int num = fitFile.Header.Width * 3;
-						int height = fitFile.Header.Height;
-						ushort[] array2 = fitFile.ReadIntRGBArray(fitFile.Header.FrameCount);
-						LastMeasure(Utils.SignalNoiseRatio(frame, array2));
+						int darkWidth = fitFile.Header.Width * 3;
+						int darkHeight = fitFile.Header.Height;
+						ushort[] dark = fitFile.ReadIntRGBArray(fitFile.Header.FrameCount);
+						LastMeasure(Utils.SignalNoiseRatio(frame, dark));
 						// Only the region both frames cover is subtracted, and samples outside it
 						// stay zero in the new array. A 100-pixel-wide frame against an
 						// 80-pixel-wide dark leaves samples 240..299 of each row at zero.
-						for (int i = 0; i < Math.Min(frameHeight, height); i++)
+						for (int i = 0; i < Math.Min(frameHeight, darkHeight); i++)
 						{
-							for (int j = 0; j < Math.Min(frameWidth, num); j++)
+							for (int j = 0; j < Math.Min(frameWidth, darkWidth); j++)
 							{
 								// Clamped at zero so that a dark sample brighter than the light
 								// one does not wrap round to a large ushort.
-								array[j + i * frameWidth] = (ushort)Math.Max(0, frame[j + i * frameWidth] - array2[j + i * num]);
+								array[j + i * frameWidth] = (ushort)Math.Max(0, frame[j + i * frameWidth] - dark[j + i * darkWidth]);
 							}
 						}
 					}
@@ -1880,8 +1827,8 @@ namespace CameraCapture
 				// reports a count that includes this file.
 				savedCount++;
 				string extension = Path.GetExtension(savePath);
-				string text = Path.GetDirectoryName(savePath) + "/" + Path.GetFileNameWithoutExtension(savePath) + suffix;
-				WriteFrameFile(frame, text, extension, savedCount);
+				string basePath = Path.GetDirectoryName(savePath) + "/" + Path.GetFileNameWithoutExtension(savePath) + suffix;
+				WriteFrameFile(frame, basePath, extension, savedCount);
 				frameReady(this, new SizeEventArgs(sessionKey, savedCount));
 			}
 		}
@@ -1891,20 +1838,20 @@ namespace CameraCapture
 			if (AlternateSaving())
 			{
 				string extension = Path.GetExtension(alternateSavePath);
-				string text = Path.GetDirectoryName(alternateSavePath) + "/" + Path.GetFileNameWithoutExtension(alternateSavePath) + suffix;
+				string basePath = Path.GetDirectoryName(alternateSavePath) + "/" + Path.GetFileNameWithoutExtension(alternateSavePath) + suffix;
 				// AlignFrames increments alternateSavedCount after this call, so aligned files
 				// start at 0000.
-				WriteFrameFile(frame, text, extension, alternateSavedCount);
+				WriteFrameFile(frame, basePath, extension, alternateSavedCount);
 			}
 		}
 
 		public void SaveCurrentFrame(string fileName)
 		{
 			string extension = Path.GetExtension(fileName);
-			string text = Path.GetDirectoryName(fileName) + "/" + Path.GetFileNameWithoutExtension(fileName);
+			string basePath = Path.GetDirectoryName(fileName) + "/" + Path.GetFileNameWithoutExtension(fileName);
 			// processedFrame is the stretched, plugin-processed and possibly aligned image. It is
 			// written without a number.
-			WriteFrameFile(processedFrame, text, extension);
+			WriteFrameFile(processedFrame, basePath, extension);
 		}
 
 		public void HandleFrameTick(object sender, int key)
@@ -1978,8 +1925,8 @@ namespace CameraCapture
 			{
 				// A negative index means no numeric suffix. Otherwise four digits are appended, so
 				// base "img" with index 7 and ".fits" becomes img_0007.fits.
-				bool flag = index >= 0;
-				if (!flag)
+				bool numbered = index >= 0;
+				if (!numbered)
 				{
 					index = 0;
 				}
@@ -2010,11 +1957,11 @@ namespace CameraCapture
 					Diameter = aperture,
 					FocalLenght = focalLength
 				};
-				string text = extension.ToLower();
+				string lowerExtension = extension.ToLower();
 				// Only these extensions produce FITS. Anything else goes through a bitmap save.
-				if (text == ".fit" || text == ".fiz" || text == ".fits" || text == ".fitz" || text == ".fit.z" || text == ".fits.z")
+				if (lowerExtension == ".fit" || lowerExtension == ".fiz" || lowerExtension == ".fits" || lowerExtension == ".fitz" || lowerExtension == ".fit.z" || lowerExtension == ".fits.z")
 				{
-					using (FitFile fitFile = new FitFile(basePath + (flag ? ("_" + index.ToString("D4")) : "") + extension.ToLower()))
+					using (FitFile fitFile = new FitFile(basePath + (numbered ? ("_" + index.ToString("D4")) : "") + extension.ToLower()))
 					{
 						fitFile.WriteHeader(header);
 						fitFile.WriteFrame(frame);
@@ -2022,7 +1969,7 @@ namespace CameraCapture
 						return;
 					}
 				}
-				Utils.ReadRGBBitmap(frame, header.Width, header.Height).Save(basePath + (flag ? ("_" + index.ToString("D4")) : "") + extension.ToLower());
+				Utils.ReadRGBBitmap(frame, header.Width, header.Height).Save(basePath + (numbered ? ("_" + index.ToString("D4")) : "") + extension.ToLower());
 			}
 			catch (Exception ex)
 			{
@@ -2033,7 +1980,7 @@ namespace CameraCapture
 		internal ushort[] RunPlugins(ushort[] frame, object sender)
 		{
 			// The clone keeps the input untouched by plugins.
-			ushort[] array = (ushort[])frame.Clone();
+			ushort[] result = (ushort[])frame.Clone();
 			if (Util.PluginsEnabled.Count > 0)
 			{
 				// Locking the session's chain serializes processing with any other code that locks
@@ -2048,7 +1995,7 @@ namespace CameraCapture
 							{
 								// A failing plugin is skipped, and the next one receives the last
 								// good output.
-								array = item.Process(array, Width(), Height());
+								result = item.Process(result, Width(), Height());
 							}
 							catch (Exception ex)
 							{
@@ -2056,10 +2003,10 @@ namespace CameraCapture
 							}
 						}
 					}
-					return array;
+					return result;
 				}
 			}
-			return array;
+			return result;
 		}
 
 		internal bool SelectStar(ref Star star)
@@ -2074,15 +2021,15 @@ namespace CameraCapture
 			// The search box side is the shorter frame side scaled by a setting: 800 with a
 			// setting of 5 gives a 40-pixel box centred on the click. minSignal maps its setting
 			// onto 0..65535, so 10 gives 6553.
-			int num = (int)(Math.Min(Width(), Height()) * (double)preview.Overlay.searchRegion / 100.0);
+			int searchSize = (int)(Math.Min(Width(), Height()) * preview.Overlay.searchRegion / 100.0);
 			int minSignal = (int)(preview.Overlay.starMass * 65535.0 / 100.0);
 			if (preview.Overlay.magneticStar)
 			{
-				star = Utils.findStar(processedFrame, new Rectangle(selectedX - num / 2, selectedY - num / 2, num, num), minSignal, Width(), Height());
+				star = Utils.findStar(processedFrame, new Rectangle(selectedX - searchSize / 2, selectedY - searchSize / 2, searchSize, searchSize), minSignal, Width(), Height());
 			}
 			else
 			{
-				star = new Star(new Point(selectedX, selectedY), num / 2);
+				star = new Star(new Point(selectedX, selectedY), searchSize / 2);
 			}
 			return true;
 		}
@@ -2124,15 +2071,15 @@ namespace CameraCapture
 						}
 						// Later passes search around the last tracked centre, so tracking follows
 						// drift from frame to frame.
-						int num = (int)(Math.Min(Width(), Height()) * (double)preview.Overlay.searchRegion / 100.0);
+						int searchSize = (int)(Math.Min(Width(), Height()) * preview.Overlay.searchRegion / 100.0);
 						int minSignal = (int)(preview.Overlay.starMass * 65535.0 / 100.0);
 						if (primaryStarTracked != null && preview.Overlay.magneticStar)
 						{
-							primaryStarTracked = Utils.findStar(processedFrame, new Rectangle(primaryStarTracked.Center.X - num / 2, primaryStarTracked.Center.Y - num / 2, num, num), minSignal, Width(), Height());
+							primaryStarTracked = Utils.findStar(processedFrame, new Rectangle(primaryStarTracked.Center.X - searchSize / 2, primaryStarTracked.Center.Y - searchSize / 2, searchSize, searchSize), minSignal, Width(), Height());
 						}
 						if (secondaryStarTracked != null && preview.Overlay.magneticStar)
 						{
-							secondaryStarTracked = Utils.findStar(processedFrame, new Rectangle(secondaryStarTracked.Center.X - num / 2, secondaryStarTracked.Center.Y - num / 2, num, num), minSignal, Width(), Height());
+							secondaryStarTracked = Utils.findStar(processedFrame, new Rectangle(secondaryStarTracked.Center.X - searchSize / 2, secondaryStarTracked.Center.Y - searchSize / 2, searchSize, searchSize), minSignal, Width(), Height());
 						}
 					}
 				}
@@ -2171,9 +2118,9 @@ namespace CameraCapture
 					}
 					else if (preview.Overlay.scalingEnabled && preview.Overlay.rotationEnabled)
 					{
-						double scale2 = Utils.ScaleFactor(primaryStarTracked.Center, secondaryStarTracked.Center, primaryStar.Center, secondaryStar.Center);
-						processedFrame = Utils.Scale(processedFrame, Width(), Height(), scale2);
-						processedFrame = Utils.Rotate(processedFrame, primaryStarTracked.Center, secondaryStarTracked.Center, primaryStar.Center, secondaryStar.Center, Width(), Height(), scale2);
+						double scale = Utils.ScaleFactor(primaryStarTracked.Center, secondaryStarTracked.Center, primaryStar.Center, secondaryStar.Center);
+						processedFrame = Utils.Scale(processedFrame, Width(), Height(), scale);
+						processedFrame = Utils.Rotate(processedFrame, primaryStarTracked.Center, secondaryStarTracked.Center, primaryStar.Center, secondaryStar.Center, Width(), Height(), scale);
 					}
 					else
 					{

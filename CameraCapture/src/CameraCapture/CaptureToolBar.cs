@@ -26,7 +26,7 @@ namespace CameraCapture
 			source = captureSource;
 			// Frame-ready notifications update the preview button text and the enabled state of
 			// the duration box.
-			source.AddFrameReadyHandler(new EventHandler<EventArgs>(OnSessionChanged));
+			source.AddRunningChangedHandler(new EventHandler<EventArgs>(OnSessionChanged));
 			SessionId = source.sessionKey;
 			int left = 5;
 			// The toolbar name is the session key as text.
