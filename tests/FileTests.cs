@@ -273,7 +273,7 @@ namespace Tests
 				Assert.Empty(All(form).OfType<CapturePreviewTab>());
 				Assert.Null(MainForm.Driver.GetDevice(device));
 				// The control panel went with its tab, and its status timer with it.
-				System.Threading.Timer status = (System.Threading.Timer)typeof(CameraControlPanel).GetField("checkStatus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(tab.StatsPanel);
+				System.Threading.Timer status = (System.Threading.Timer)typeof(CameraControlPanel).GetField("statusTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(tab.StatsPanel);
 				Assert.Throws<ObjectDisposedException>(() => status.Change(100, 0));
 			}
 		}

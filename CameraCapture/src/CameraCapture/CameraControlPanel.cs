@@ -9,12 +9,12 @@ namespace CameraCapture
     class CameraControlPanel : Control, IDisposable
     {
         private CaptureSource source;
-        private System.Threading.Timer checkStatus;
+        private System.Threading.Timer statusTimer;
         private System.Threading.Timer refreshTimer;
-        private System.Windows.Forms.TextBox exposureField = new TextBox();
-        private System.Windows.Forms.Button startexposureButton = new Button();
-        private System.Windows.Forms.Button showExposureButton = new Button();
-        private System.Windows.Forms.Label exposureStateLabel = new Label();
+        private System.Windows.Forms.TextBox captureDurationField = new TextBox();
+        private System.Windows.Forms.Button captureButton = new Button();
+        private System.Windows.Forms.Button previewButton = new Button();
+        private System.Windows.Forms.Label temperatureLabel = new Label();
         private System.Windows.Forms.Label ccdWidthLabel = new Label();
         private System.Windows.Forms.Label ccdHeightLabel = new Label();
         private System.Windows.Forms.Label fovXLabel = new Label();
@@ -43,8 +43,8 @@ namespace CameraCapture
             // that is being torn down.
             RALVILOR.MainForm.Driver.IsNewNumber -= OnNewNumber;
             // Change(-1, 0) stops each timer from firing again before it is disposed.
-            checkStatus.Change(-1, 0);
-            checkStatus.Dispose();
+            statusTimer.Change(-1, 0);
+            statusTimer.Dispose();
             refreshTimer.Change(-1, 0);
             refreshTimer.Dispose();
             // Children are copied first because disposing a child removes it from Controls, which
@@ -131,12 +131,12 @@ namespace CameraCapture
             group.Controls.Add(gainBar);
             
             top += 46;
-            exposureStateLabel.Size = new Size(110, 23);
-            exposureStateLabel.Location = new Point(left, top);
-            exposureStateLabel.Name = "temperature";
-            exposureStateLabel.Text = "Temperature: ";
-            exposureStateLabel.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
-            group.Controls.Add(exposureStateLabel);
+            temperatureLabel.Size = new Size(110, 23);
+            temperatureLabel.Location = new Point(left, top);
+            temperatureLabel.Name = "temperature";
+            temperatureLabel.Text = "Temperature: ";
+            temperatureLabel.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
+            group.Controls.Add(temperatureLabel);
 
             TextBox textBox = new TextBox();
             
@@ -203,35 +203,35 @@ namespace CameraCapture
             label.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
             group.Controls.Add(label);
 
-            exposureField.BorderStyle = BorderStyle.FixedSingle;
-            exposureField.Text = source.FrameCounter().ToString();
-            exposureField.Name = source.DisplayName();
-            exposureField.Size = new Size(50, 23);
-            exposureField.Location = new Point(left + 100, top);
-            exposureField.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
-            group.Controls.Add(exposureField);
+            captureDurationField.BorderStyle = BorderStyle.FixedSingle;
+            captureDurationField.Text = source.FrameCounter().ToString();
+            captureDurationField.Name = source.DisplayName();
+            captureDurationField.Size = new Size(50, 23);
+            captureDurationField.Location = new Point(left + 100, top);
+            captureDurationField.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
+            group.Controls.Add(captureDurationField);
 
             top += 26;
-            startexposureButton.Text = "Begin Capture";
-            startexposureButton.Name = source.DisplayName();
-            startexposureButton.FlatStyle = FlatStyle.Flat;
-            startexposureButton.Click += OnCaptureClick;
+            captureButton.Text = "Begin Capture";
+            captureButton.Name = source.DisplayName();
+            captureButton.FlatStyle = FlatStyle.Flat;
+            captureButton.Click += OnCaptureClick;
             source.AddRunningChangedHandler(new EventHandler<EventArgs>(OnDeviceChanged));
-            startexposureButton.Size = new Size(150, 23);
-            startexposureButton.Location = new Point(left, top);
-            startexposureButton.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
-            group.Controls.Add(startexposureButton);
+            captureButton.Size = new Size(150, 23);
+            captureButton.Location = new Point(left, top);
+            captureButton.Enabled = source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi;
+            group.Controls.Add(captureButton);
             
             top += 26;
-            showExposureButton.Text = "Preview";
-            showExposureButton.Name = source.DisplayName();
-            showExposureButton.FlatStyle = FlatStyle.Flat;
-            showExposureButton.Click += OnPreviewClick;
-            showExposureButton.Size = new Size(150, 36);
-            showExposureButton.Location = new Point(left, top);
+            previewButton.Text = "Preview";
+            previewButton.Name = source.DisplayName();
+            previewButton.FlatStyle = FlatStyle.Flat;
+            previewButton.Click += OnPreviewClick;
+            previewButton.Size = new Size(150, 36);
+            previewButton.Location = new Point(left, top);
             // Preview is available for a streaming source or one whose capture has finished.
-            showExposureButton.Enabled = source.sourceKind == CameraStates.CaptureMode || source.sourceKind == CameraStates.Indi;
-            group.Controls.Add(showExposureButton);
+            previewButton.Enabled = source.sourceKind == CameraStates.CaptureMode || source.sourceKind == CameraStates.Indi;
+            group.Controls.Add(previewButton);
             
             group.Size = new Size(330, 160);
             group.Location = new Point(5, 15);
@@ -503,9 +503,9 @@ namespace CameraCapture
 
             // The timers are created only once, so running BuildLayout again reuses them instead
             // of leaking new ones.
-            if (checkStatus == null)
+            if (statusTimer == null)
             {
-                checkStatus = new System.Threading.Timer(OnRefreshTimer);
+                statusTimer = new System.Threading.Timer(OnStatusTimer);
             }
             if (refreshTimer == null)
             {
@@ -513,7 +513,7 @@ namespace CameraCapture
             }
             // Both timers are one-shot. The status tick starts in 100 ms and the control refresh
             // in 3 s, and each handler re-arms its own timer.
-            checkStatus.Change(100, 0);
+            statusTimer.Change(100, 0);
             refreshTimer.Change(3000, 0);
         }
 
@@ -546,7 +546,7 @@ namespace CameraCapture
                 int duration;
                 // Non-numeric or negative input becomes 0 frames. The normalised count is then
                 // written back into the field.
-                if (!Int32.TryParse(exposureField.Text, out duration))
+                if (!Int32.TryParse(captureDurationField.Text, out duration))
                 {
                     duration = 0;
                 }
@@ -555,8 +555,8 @@ namespace CameraCapture
                     duration = 0;
                 }
 
-                source.FrameCounter((long)duration);
-                exposureField.Text = source.FrameCounter().ToString();
+                source.FrameCounter(duration);
+                captureDurationField.Text = source.FrameCounter().ToString();
             }
             catch (Exception ex)
             {
@@ -753,7 +753,7 @@ namespace CameraCapture
             comboBox.SelectedIndexChanged += OnBinningChanged;
         }
 
-        internal void OnRefreshTimer(object state)
+        internal void OnStatusTimer(object state)
         {
             if (new System.Diagnostics.StackTrace().GetFrame(2).GetMethod().Name == "refreshTimer")
                 return;
@@ -775,7 +775,7 @@ namespace CameraCapture
             // disposed during the tick has disposed the timer, which then stays stopped.
             try
             {
-                checkStatus.Change(100, 0);
+                statusTimer.Change(100, 0);
             }
             catch (ObjectDisposedException)
             {
@@ -1043,7 +1043,7 @@ namespace CameraCapture
             if (source.FrameCounter() == 0 || source.Saving())
             {
                 source.Saving(false);
-                startexposureButton.Text = "Begin Capture";
+                captureButton.Text = "Begin Capture";
                 return;
             }
 
@@ -1062,12 +1062,12 @@ namespace CameraCapture
                 // A capture started again keeps one handler.
                 source.RemoveFrameReadyHandler(new EventHandler<SizeEventArgs>(OnCaptureProgress));
                 source.AddFrameReadyHandler(new EventHandler<SizeEventArgs>(OnCaptureProgress));
-                startexposureButton.Text = "Stop Capture";
+                captureButton.Text = "Stop Capture";
             }
             else
             {
                 source.Saving(false);
-                startexposureButton.Text = "Begin Capture";
+                captureButton.Text = "Begin Capture";
             }
         }
 
@@ -1081,23 +1081,23 @@ namespace CameraCapture
         private void UpdatePreviewState()
         {
             // The caption reflects the running flag, and the frame count is locked while saving.
-            showExposureButton.Text = source.Running() ? "Stop" : "Preview";
-            exposureField.Enabled = !source.Saving() && (source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi);
+            previewButton.Text = source.Running() ? "Stop" : "Preview";
+            captureDurationField.Enabled = !source.Saving() && (source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi);
         }
 
         private void UpdateCaptureState()
         {
-            exposureField.Enabled = !source.Saving() && (source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi);
+            captureDurationField.Enabled = !source.Saving() && (source.sourceKind == CameraStates.Ascom || source.sourceKind == CameraStates.Indi);
 
             // When saving has ended on its own, the button goes back to its start caption.
             if (!source.Saving())
             {
-                startexposureButton.Text = "Begin Capture";
+                captureButton.Text = "Begin Capture";
             }
 
             // The field shows the frames still to save. For example, 10 requested with 3 saved
             // shows 7.
-            exposureField.Text = (source.FrameCounter() - source.savedCount).ToString();
+            captureDurationField.Text = (source.FrameCounter() - source.savedCount).ToString();
         }
 
         private void UpdateSensorInfo()
@@ -1105,22 +1105,22 @@ namespace CameraCapture
             // Zero or negative pixel size, width or height counts as 1, so an unset value never
             // yields a zero span. The result is in microns, which is why the label below divides
             // by 1000 to show mm.
-            double x_ccd_mm = (source.PixelSizeX() > 0.0 ? source.PixelSizeX() : 1) * (source.Width() > 0 ? source.Width() : 1);
-            double y_ccd_mm = (source.PixelSizeY() > 0.0 ? source.PixelSizeY() : 1) * (source.Height() > 0 ? source.Height() : 1);
+            double x_ccd_um = (source.PixelSizeX() > 0.0 ? source.PixelSizeX() : 1) * (source.Width() > 0 ? source.Width() : 1);
+            double y_ccd_um = (source.PixelSizeY() > 0.0 ? source.PixelSizeY() : 1) * (source.Height() > 0 ? source.Height() : 1);
 
-            ccdWidthLabel.Text = "Used width: " + Math.Round(x_ccd_mm / 1000, 3).ToString() + "mm";
+            ccdWidthLabel.Text = "Used width: " + Math.Round(x_ccd_um / 1000, 3).ToString() + "mm";
             // The width product is pixel size in microns times pixels, so dividing by focal length
             // in mm and multiplying by 206.3 gives arcseconds. For example, 3.75 µm × 1280 = 4800
             // µm; at 1000 mm that is 4.8 × 206.3 = 990.24″, shown as 0:16:30.
-            double XFOV = (x_ccd_mm / (source.focalLength > 0.0 ? source.focalLength : 1)) * 206.3;
+            double XFOV = (x_ccd_um / (source.focalLength > 0.0 ? source.focalLength : 1)) * 206.3;
             // Degrees are whole hours of 3600″, minutes are whole 60″ steps mod 60, and seconds
             // are the remainder, all floored. For 990.24″ that gives 0, 16 and 30.
             fovXLabel.Text = "X FOV (DMS): " + (Math.Floor(XFOV / 3600.0) % 360.0) + ":" + (Math.Floor(XFOV / 60.0) % 60.0) + ":" + Math.Floor(XFOV % 60.0);
 
-            ccdHeightLabel.Text = "Used height: " + Math.Round(y_ccd_mm / 1000, 3).ToString() + "mm";
+            ccdHeightLabel.Text = "Used height: " + Math.Round(y_ccd_um / 1000, 3).ToString() + "mm";
             // A focal length of zero or less is treated as 1 mm, which avoids dividing by zero.
             // The angle is then just the sensor span times 206.3.
-            double YFOV = (y_ccd_mm / (source.focalLength > 0.0 ? source.focalLength : 1)) * 206.3;
+            double YFOV = (y_ccd_um / (source.focalLength > 0.0 ? source.focalLength : 1)) * 206.3;
             fovYLabel.Text = "Y FOV (DMS): " + (Math.Floor(YFOV / 3600.0) % 360.0) + ":" + (Math.Floor(YFOV / 60.0) % 60.0) + ":" + Math.Floor(YFOV % 60.0);
         }
 
