@@ -116,7 +116,7 @@ namespace AstroFiles
                             start++;
                             value = value.Substring(start, end - start);
                         }
-                        headerCard = headerCard.Substring(0, headerCard.IndexOf("=")).Replace(" ", ""); ;
+                        headerCard = headerCard.Substring(0, headerCard.IndexOf("=")).Replace(" ", "");
                     }
                     else
                     {
@@ -458,7 +458,6 @@ namespace AstroFiles
         public void WriteHeader(Header hdu)
         {
             this.Header = hdu;
-            var isColorW = this.Header.BayerType != 0;
             var header = "";
             // Each card is padded to 80 characters, and the whole header is padded to one
             // 2880-byte block.
@@ -533,7 +532,6 @@ namespace AstroFiles
             // Bytes of an older, larger file written over are cut off.
             this.ioStream.SetLength(this.ioStream.Position);
             this.ioStream.Flush();
-            return;
         }
         #endregion
 

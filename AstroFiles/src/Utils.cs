@@ -358,7 +358,7 @@ namespace AstroFiles
                 return res;
             // Acos gives only 0..π, so vectors pointing in negative Y are mirrored to give a full
             // 0..2π angle.
-            double d1 = Math.Acos((double)size1.Width / r1);
+            double d1 = Math.Acos(size1.Width / r1);
             if (size1.Height < 0)
                 d1 = Math.PI * 2 - d1;
 
@@ -366,7 +366,7 @@ namespace AstroFiles
             double r2 = Math.Sqrt((size2.Width * size2.Width) + (size2.Height * size2.Height));
             if (r2 == 0)
                 return res;
-            double d2 = Math.Acos((double)size2.Width / r2);
+            double d2 = Math.Acos(size2.Width / r2);
             if (size2.Height < 0)
                 d2 = Math.PI * 2 - d2;
 
@@ -398,7 +398,7 @@ namespace AstroFiles
             // A zero-length vector returns 0, which is the same value as no rotation.
             if (r1 == 0)
                 return r1;
-            double d1 = Math.Acos((double)reference.Width / r1);
+            double d1 = Math.Acos(reference.Width / r1);
             if (reference.Height < 0)
                 d1 = Math.PI * 2 - d1;
 
@@ -406,7 +406,7 @@ namespace AstroFiles
             double r2 = Math.Sqrt((rotated.Width * rotated.Width) + (rotated.Height * rotated.Height));
             if (r2 == 0)
                 return r2;
-            double d2 = Math.Acos((double)rotated.Width / r2);
+            double d2 = Math.Acos(rotated.Width / r2);
             if (rotated.Height < 0)
                 d2 = Math.PI * 2 - d2;
 

@@ -24,10 +24,10 @@ namespace PluginsPack
         public static bool IsLinux
         {
             get {
-                // Platform values 4, 6 and 128 are treated as Unix-like; anything else is handled
-                // as Windows.
-                int p = (int)Environment.OSVersion.Platform;
-                return (p == 4) || (p == 6) || (p == 128);
+                // Unix, MacOSX and 128 (Mono's older Unix value) are treated as Unix-like; anything
+                // else is handled as Windows.
+                PlatformID p = Environment.OSVersion.Platform;
+                return (p == PlatformID.Unix) || (p == PlatformID.MacOSX) || ((int)p == 128);
             }
         }
 
@@ -140,9 +140,9 @@ namespace PluginsPack
                 Console.WriteLine(x.Message);
             }
             // Menu order follows Hashtable enumeration, not plugin or group order.
-            ToolStripMenuItem[] m2 = new ToolStripMenuItem[pluginsTable.Count];
-            pluginsTable.Values.CopyTo(m2, 0);
-            return m2;
+            ToolStripMenuItem[] menuItems = new ToolStripMenuItem[pluginsTable.Count];
+            pluginsTable.Values.CopyTo(menuItems, 0);
+            return menuItems;
         }
         public static void update(object sender, int hash)
         {

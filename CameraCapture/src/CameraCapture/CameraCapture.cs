@@ -246,7 +246,7 @@ namespace CameraCapture
 
         internal void OnSearchRegionChanged(object sender, EventArgs e)
         {
-            ((TextBox)sender).TextChanged -= new EventHandler(OnSearchRegionChanged);
+            ((TextBox)sender).TextChanged -= OnSearchRegionChanged;
             uint value;
             if (!uint.TryParse(((TextBox)sender).Text, out value))
             {
@@ -265,7 +265,7 @@ namespace CameraCapture
                     searchRegion = Math.Min(value, 20);
                 }
             }
-            ((TextBox)sender).TextChanged += new EventHandler(OnSearchRegionChanged);
+            ((TextBox)sender).TextChanged += OnSearchRegionChanged;
         }
 
         internal void OnStarMassChanged(object sender, EventArgs e)

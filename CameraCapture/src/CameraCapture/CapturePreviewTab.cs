@@ -134,7 +134,7 @@ namespace CameraCapture
 			menu.Items.Add(actions);
 			// Plugins supply their own top-level menus for this session. One of them is removed
 			// below, depending on the source kind.
-			menu.Items.AddRange((ToolStripItem[])PluginsPack.Util.GetMenuItems(this, sessionKey));
+			menu.Items.AddRange(PluginsPack.Util.GetMenuItems(this, sessionKey));
 			if (source != null)
 			{
 				PluginsPack.Util.Update += source.HandleFrameTick;
@@ -426,13 +426,13 @@ namespace CameraCapture
 			int size = (int)(Math.Min(preview.Image.Width, preview.Image.Height) * Overlay.searchRegion / 100d);
 			Graphics graphics = Graphics.FromImage(preview.Image);
 			Pen pen = new Pen(Color.Orange);
-			if ((object)source.primaryStar != null)
+			if (source.primaryStar != null)
 			{
 				// The box is size x size and centred on the star, using the same percentage rule
 				// as the cursor.
 				graphics.DrawRectangle(pen, source.primaryStar.Center.X - size / 2, source.primaryStar.Center.Y - size / 2, size, size);
 			}
-			if ((object)source.secondaryStar != null)
+			if (source.secondaryStar != null)
 			{
 				graphics.DrawRectangle(pen, source.secondaryStar.Center.X - size / 2, source.secondaryStar.Center.Y - size / 2, size, size);
 			}

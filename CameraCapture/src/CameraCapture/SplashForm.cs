@@ -24,11 +24,11 @@ namespace CameraCapture
             FormBorderStyle = FormBorderStyle.None;
             Size = new Size(480, 320);
 
-            PictureBox p = new PictureBox();
-            p.Image = (Image)IconResources.BP();
-            p.Size = Size;
-            p.Location = new Point(0, 0);
-            p.Refresh();
+            PictureBox picture = new PictureBox();
+            picture.Image = IconResources.BP();
+            picture.Size = Size;
+            picture.Location = new Point(0, 0);
+            picture.Refresh();
 
             loadingLabel.Size = new Size(240, 20);
             loadingLabel.Location = new Point(0, 300);
@@ -46,7 +46,7 @@ namespace CameraCapture
             // pixels.
             this.Controls.Add(VersionLabel);
             this.Controls.Add(loadingLabel);
-            this.Controls.Add(p);
+            this.Controls.Add(picture);
             
             this.CenterToScreen();
             
@@ -87,13 +87,13 @@ namespace CameraCapture
             {
                 if (IsHandleCreated)
                 {
-                    Invoke(new MethodInvoker(TickHi));
+                    Invoke(new MethodInvoker(UpdateLoadingLabel));
                 }
                 timer.Change(707, 0);
             }
             catch { }
         }
-        private void TickHi()
+        private void UpdateLoadingLabel()
         {
             loadingLabel.Text = "Loading";
             // Shows 0 to 19 dots, e.g. counter 21 gives one dot.
@@ -104,31 +104,29 @@ namespace CameraCapture
             counter++;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
-        public static void AppendMessage(string i)
+        public static void AppendMessage(string message)
         {
             try
             {
                 // Needs a SplashForm to have been constructed so Current is set. Empty text is
                 // ignored; Invoke blocks the caller until the UI thread has appended it.
-                if (Current.IsHandleCreated && i != "")
+                if (Current.IsHandleCreated && message != "")
                 {
                     Current.Invoke(new MethodInvoker(() =>
                     {
-                        Current.VersionLabel.Text += i;
+                        Current.VersionLabel.Text += message;
                     }));
                 }
             }
             catch { }
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
-        public static void CloseForm(bool i)
+        public static void CloseForm(bool close)
         {
             try
             {
                 // Closes only when passed true.
-                if (Current.IsHandleCreated && i)
+                if (Current.IsHandleCreated && close)
                 {
                     Current.Invoke(new MethodInvoker(() =>
                     {

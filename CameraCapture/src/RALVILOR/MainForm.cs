@@ -160,9 +160,9 @@ namespace RALVILOR
 
         internal void OnLoad(object sender, EventArgs e)
         {
-            Title = (Assembly.GetExecutingAssembly().GetName().Name);
-            Title = ((Title + " Version ") + Assembly.GetExecutingAssembly().GetName().Version);
-            Title = ((Title + " "));
+            Title = Assembly.GetExecutingAssembly().GetName().Name;
+            Title = Title + " Version " + Assembly.GetExecutingAssembly().GetName().Version;
+            Title = Title + " ";
             ValidateLicense();
             PluginsPack.Util.InitCompiler(dataPath + "/plugins/");
             Size = new System.Drawing.Size(800, 600);
@@ -198,7 +198,7 @@ namespace RALVILOR
             };
             if (IsHandleCreated)
             {
-                Invoke((Delegate)(update));
+                Invoke(update);
             }
         }
 
@@ -261,7 +261,7 @@ namespace RALVILOR
                 statusLabel.Size = new Size(200, 18);
                 statusLabel.Text = "Application started.";
                 statusBar.Controls.Add(statusLabel);
-                statusBar.SizingGrip = (false);
+                statusBar.SizingGrip = false;
                 this.Controls.Add(statusBar);
             }
             catch (Exception ex)
@@ -288,7 +288,7 @@ namespace RALVILOR
             };
             if (IsHandleCreated)
             {
-                Invoke((Delegate)(layout));
+                Invoke(layout);
             }
 
             Resize += OnResized;
@@ -313,7 +313,7 @@ namespace RALVILOR
 
                 if (IsHandleCreated)
                 {
-                    Invoke((Delegate)(choose));
+                    Invoke(choose);
                 }
                 if (cameraId == " ")
                 {
@@ -488,7 +488,7 @@ namespace RALVILOR
             {
                 OpenFileDialog dialog = new OpenFileDialog();
                 dialog.Multiselect = true;
-                dialog.Filter = ("FIT files|*.fit;*.fits;*.fit.gz;*.fits.gz;*.fit.z;*.fits.z;*.fiz;*.fitz" + ("|LuCam Recorder SER files|*.ser" + ("|Pictures|*.tif;*.tiff;*.jpeg;*.jpg;*.png" + ("|Any compatible file|*.fit;*.fits;*.fit.gz;*.fits.gz;*.fit.z;*.fits.z;*.fiz;*.fitz;*.tif;*.tiff;*.jpeg;*.jpg;*.png"))));
+                dialog.Filter = "FIT files|*.fit;*.fits;*.fit.gz;*.fits.gz;*.fit.z;*.fits.z;*.fiz;*.fitz" + "|LuCam Recorder SER files|*.ser" + "|Pictures|*.tif;*.tiff;*.jpeg;*.jpg;*.png" + "|Any compatible file|*.fit;*.fits;*.fit.gz;*.fits.gz;*.fit.z;*.fits.z;*.fiz;*.fitz;*.tif;*.tiff;*.jpeg;*.jpg;*.png";
 
                 if (Program.ShowDialogOnSta(dialog) == DialogResult.OK)
                 {
@@ -598,13 +598,13 @@ namespace RALVILOR
                         };
                         if (chooser.client != null && IsHandleCreated)
                         {
-                            Invoke((Delegate)(connect));
+                            Invoke(connect);
                         }
                     }
                 };
                 if (IsHandleCreated)
                 {
-                    Invoke((Delegate)(choose));
+                    Invoke(choose);
                 }
             }
             catch (Exception ex)
