@@ -44,13 +44,12 @@ namespace AstroFiles
             if (isCompressed)
             {
                 // GZipStream cannot seek, and reading seeks back to the start. The whole file is
-                // therefore decompressed into memory first. Closing the gzip stream also closes
+                // therefore decompressed into memory first. Disposing the gzip stream also closes
                 // the source stream.
                 using (var decompressionStream = new GZipStream(s, CompressionMode.Decompress))
                 {
                     this.ioStream = new MemoryStream();
                     decompressionStream.CopyTo(this.ioStream);
-                    decompressionStream.Close();
                 }
             }
             else

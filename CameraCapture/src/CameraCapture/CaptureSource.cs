@@ -1958,10 +1958,11 @@ namespace CameraCapture
 					FocalLenght = focalLength
 				};
 				string lowerExtension = extension.ToLower();
+				string fileName = basePath + (numbered ? ("_" + index.ToString("D4")) : "") + lowerExtension;
 				// Only these extensions produce FITS. Anything else goes through a bitmap save.
 				if (lowerExtension == ".fit" || lowerExtension == ".fiz" || lowerExtension == ".fits" || lowerExtension == ".fitz" || lowerExtension == ".fit.z" || lowerExtension == ".fits.z")
 				{
-					using (FitFile fitFile = new FitFile(basePath + (numbered ? ("_" + index.ToString("D4")) : "") + extension.ToLower()))
+					using (FitFile fitFile = new FitFile(fileName))
 					{
 						fitFile.WriteHeader(header);
 						fitFile.WriteFrame(frame);
@@ -1969,7 +1970,7 @@ namespace CameraCapture
 						return;
 					}
 				}
-				Utils.ReadRGBBitmap(frame, header.Width, header.Height).Save(basePath + (numbered ? ("_" + index.ToString("D4")) : "") + extension.ToLower());
+				Utils.ReadRGBBitmap(frame, header.Width, header.Height).Save(fileName);
 			}
 			catch (Exception ex)
 			{
