@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using AstroFiles;
 using CameraCapture;
@@ -30,9 +31,19 @@ namespace Tests
 				gzip.Write(fits, 0, fits.Length);
 			}
 			files.Add(packed);
-			CaptureSource source = Frames.Opened(files);
+			Thread drawnOn = null;
+			// Under Mono the tab has its handle here, before the thread that made it is recorded.
+			// The window's thread waits there while the reader, which has read the first frame,
+			// draws it.
+			CaptureSource source = Frames.Opened(files, opening =>
+			{
+				opening.AddRunningChangedHandler((sender, e) => drawnOn = drawnOn ?? Thread.CurrentThread);
+				SpinWait.SpinUntil(() => drawnOn != null, 2000);
+			});
 			try
 			{
+				// The draw, which raises the first frame's Running(false), runs on the window's thread.
+				Assert.Same(Thread.CurrentThread, drawnOn);
 				// The list opens on its first file, with its star at (20, 20).
 				Assert.Equal("star0.fits - Frame 1/3", source.preview.Text);
 				ushort[] shown = Frames.Shown(source);

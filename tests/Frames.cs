@@ -61,9 +61,9 @@ namespace Tests
 
 		/// <summary>
 		/// Builds a source as MainForm.AddTab does, with its tab on a shown window, and waits until
-		/// it has shown its first frame.
+		/// it has shown its first frame. handleCreated runs when the tab gets its handle.
 		/// </summary>
-		public static CaptureSource Opened(object device)
+		public static CaptureSource Opened(object device, Action<CaptureSource> handleCreated = null)
 		{
 			StartTests.CompilePlugins();
 			CaptureSource source = new CaptureSource(device, 0);
@@ -73,6 +73,10 @@ namespace Tests
 			TabControl tabs = new TabControl();
 			window.Controls.Add(tabs);
 			tabs.Controls.Add(source.preview);
+			if (handleCreated != null)
+			{
+				source.preview.HandleCreated += (sender, e) => handleCreated(source);
+			}
 			window.Show();
 			source.preview.Disposed += (sender, e) => window.Dispose();
 			// Showing the first frame stops the source, which rewinds it.

@@ -226,11 +226,12 @@ namespace CameraCapture
 
 		internal void RefreshImage()
 		{
-			// Invoke marshals the call to the UI thread and blocks until the draw finishes. It is
-			// skipped before the handle exists, because Invoke would throw then.
+			// The tab control's Invoke marshals the call to the UI thread and blocks until the draw
+			// finishes. The tab's own Invoke runs it on the calling thread under Mono while the tab's
+			// handle is still being created. It is skipped until the tab's handle exists.
 			if (IsHandleCreated)
 			{
-				Invoke((MethodInvoker)DrawImage);
+				Parent.Invoke((MethodInvoker)DrawImage);
 			}
 		}
 
